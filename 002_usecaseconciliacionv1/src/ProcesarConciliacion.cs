@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ClosedXML.Excel;
+using data.sql.v1.Core;
+using data.sql.v1.DB;
+using domain.files;
+
+namespace usecase.conciliacion.v1
+{
+    public class ProcesarConciliacion
+    {
+        public static string ProcesarFormatoConciliacion(
+            string c_empresa, 
+            int anio, 
+            int mes, 
+            string c_banco,
+            string c_cuenta_bancaria,
+            string c_archivo)
+        {
+            string result = "";
+
+            //Obtener archivo
+            FileResult file = ServiceFiles.Download(c_archivo, "SRVSQL_FILE", "W_ARCHIVO");
+
+            //Configurando Server
+            DataConfig.Server configServer = new DataConfig.Server("");
+            DataSQL dataSQL = new DataSQL(configServer);
+
+            //Obteniendo estructura
+            DBRequest structure0 = new DBRequest
+            {
+                items = new List<DBRequest.ItemDBRequest>
+                {
+                    new DBRequest.ItemDBRequest { name = "script",   value = "gbl_obtener_estructura_conciliacion_cabecera"},
+                    new DBRequest.ItemDBRequest { name = "C_BANCO",  value = c_banco }
+                }
+            };
+            DBRequest structure1 = new DBRequest
+            {
+                items = new List<DBRequest.ItemDBRequest>
+                {
+                    new DBRequest.ItemDBRequest { name = "script",   value = "gbl_obtener_estructura_conciliacion_detalle"},
+                    new DBRequest.ItemDBRequest { name = "C_BANCO",  value = c_banco }
+                }
+            };
+            DBResponse response0 = dataSQL.RunQuery(structure0, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField);
+            DBResponse response1 = dataSQL.RunQuery(structure1, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField);
+
+            List<Dictionary<string, object>> data = new List<Dictionary<string, object>>();
+
+            try
+            {
+                //Limpiando Tabla de Trabajo
+                dataSQL.RunCommand("TRUNCATE TABLE CAJA.BANCO_CONCILIACION_PROCESO");
+
+                //Obteniendo insumos
+                MemoryStream ms = new MemoryStream(file.content);
+                XLWorkbook book = new XLWorkbook(ms);
+                IXLWorksheet sheet = book.Worksheet(1);
+
+                // count_cols is the highest column number in the detail layout.
+                int count_cols = response1.result.rows.Max(x => Convert.ToInt32(x["NUM_COLUMNA"].ToString()));
+
+                //Extraccion y Formato de Datos
+                bool row_valida = true;
+                // The first data row comes from FILA in the first header-structure row, so an
+                // empty header result throws here and is returned as the message. Rows run while
+                // row < RowCount(), so the last counted row is never read.
+                for (int row = int.Parse(response0.result.rows[0]["FILA"].ToString()); row < sheet.RowCount(); row++)
+                {
+                    var rowX = sheet.Row(row);
+
+                    
+                    // ID numbers the staged rows from 1 in sheet order, e.g. the third accepted
+                    // row gets ID 3.
+                    var l = new Dictionary<string, object>() {
+                        ["ID"] = data.Count + 1,
+                        ["FECHA_OPERACION"] = "",
+                        ["FECHA_PROCESO"] = "",
+                        ["REFERENCIA"] = "",
+                        ["CARGO"] = "",
+                        ["ABONO"] = "",
+                        ["OPERACION"] = "",
+                    };
+                    foreach (Dictionary<string, object> item in response1.result.rows)
+                    {
+                        
+
+                        // Only the seven field names preset in l are filled; detail rows naming
+                        // other fields are ignored, and the preset fields keep "" when no detail
+                        // row maps them.
+                        if (l.ContainsKey(item["NOMBRE_CAMPO"].ToString()))
+                        {
+                            var num_column = Convert.ToInt32(item["NUM_COLUMNA"]);
+                            // Column 0 means the bank layout has no column for this field, so it
+                            // is stored as "".
+                            if (num_column == 0)
+                            {
+                                l[item["NOMBRE_CAMPO"].ToString()] = "";
+                                continue;
+                            }
+
+                            string value = rowX.Cell(num_column).Value.ToString().Trim();
+                            // A blank cell in column 1 marks the end of the data: the current row
+                            // is dropped and no later row is read, even if more follow.
+                            if (value == string.Empty && num_column == 1) {
+                                row_valida = false;
+                                break;
+                            }
+                            
+                            l[item["NOMBRE_CAMPO"].ToString()] = rowX.Cell(num_column).Value.ToString().Trim();
+                        }
+                    }
+
+                    // Once row_valida is false it stays false, so this leaves the loop instead of
+                    // skipping a single row.
+                    if (!row_valida) {
+                        break;
+                    }
+
+
+                    data.Add(l);
+                }
+
+                // With no data rows nothing is saved or registered, and the method returns "".
+                if (data.Count() > 0)
+                {
+                    //Guardando Información
+                    string msg_database = dataSQL.MasiveSaveData( "CAJA.BANCO_CONCILIACION_PROCESO", data);
+
+                    // Any message other than "OK" is not returned, so a failed bulk save also
+                    // yields "".
+                    if (msg_database == "OK")
+                    {
+                        DBRequest register = new DBRequest
+                        {
+                            type = 4,
+                            items = new List<DBRequest.ItemDBRequest>
+                            {
+                                new DBRequest.ItemDBRequest { name = "script", value = "gbl_registrar_banco_conciliacion"},
+                                new DBRequest.ItemDBRequest { name = "C_EMPRESA", value = c_empresa},
+                                new DBRequest.ItemDBRequest { name = "ANIO", value = anio},
+                                new DBRequest.ItemDBRequest { name = "MES", value = mes},
+                                new DBRequest.ItemDBRequest { name = "C_BANCO", value = c_banco},
+                                new DBRequest.ItemDBRequest { name = "C_CUENTA_BANCARIA", value = c_cuenta_bancaria},
+                                new DBRequest.ItemDBRequest { name = "C_ARCHIVO", value = c_archivo }
+                            }
+                        };
+
+                        // The registration result is not checked; "OK" is returned once the staged
+                        // rows were saved, and the table is emptied again afterwards.
+                        DBResponse result_register = dataSQL.RunQuery(register, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField, 2);
+
+                        //Limpiando Tabla de Trabajo
+                        dataSQL.RunCommand("TRUNCATE TABLE CAJA.BANCO_CONCILIACION_PROCESO");
+                        result = msg_database;
+                    }
+                }
+            }
+            catch(Exception ex)
+            {
+                // Failures inside the try, including workbook reading and SQL errors, come back as
+                // the exception message instead of being thrown.
+                result = ex.Message;
+            }
+
+            return result;
+        }
+
+        
+    }
+}
