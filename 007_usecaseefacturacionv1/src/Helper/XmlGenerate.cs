@@ -1,7 +1,7 @@
 namespace usecase.efacturacion.v1.Helper
 {
     using data.sql.v1.Core;
-    using data.sql.v1.Core.DataConfig;
+    using static data.sql.v1.Core.DataConfig;
     using data.sql.v1.DB;
     using domain.files;
     using global.helper;

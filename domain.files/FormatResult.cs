@@ -1,0 +1,10 @@
+namespace domain.files
+{
+    public class FormatResult
+    {
+        /// <summary>
+        /// Token of the stored document in W_ARCHIVO.
+        /// </summary>
+        public string token { get; set; } = "";
+    }
+}
