@@ -1,0 +1,67 @@
+-- 002 conciliacion: bank statements staged by their bank's layout, then registered.
+CREATE TABLE caja.BANCO_CONCILIACION_PROCESO (
+    ID int NOT NULL,
+    FECHA_OPERACION varchar(50),
+    FECHA_PROCESO varchar(50),
+    REFERENCIA varchar(300),
+    CARGO varchar(50),
+    ABONO varchar(50),
+    OPERACION varchar(50)
+);
+
+CREATE TABLE caja.BANCO_CONCILIACION (
+    C_EMPRESA varchar(10) NOT NULL,
+    ANIO int NOT NULL,
+    MES int NOT NULL,
+    C_BANCO varchar(10) NOT NULL,
+    C_CUENTA_BANCARIA varchar(30) NOT NULL,
+    C_ARCHIVO varchar(36) NOT NULL,
+    ITEM int NOT NULL,
+    FECHA_OPERACION date,
+    FECHA_PROCESO date,
+    REFERENCIA varchar(300),
+    CARGO numeric(18,2),
+    ABONO numeric(18,2),
+    OPERACION varchar(50),
+    FEC_REGISTRO timestamp NOT NULL DEFAULT now(),
+    PRIMARY KEY (C_EMPRESA, C_ARCHIVO, ITEM)
+);
+
+-- A bank's statement layout: the first data row (FILA), and the column of each field
+-- (NUM_COLUMNA, 0 for a field the bank lacks).
+CREATE TABLE caja.BANCO_ESTRUCTURA_CABECERA (
+    C_BANCO varchar(10) PRIMARY KEY,
+    NOMBRE varchar(100) NOT NULL,
+    FILA int NOT NULL
+);
+CREATE TABLE caja.BANCO_ESTRUCTURA_DETALLE (
+    C_BANCO varchar(10) NOT NULL REFERENCES caja.BANCO_ESTRUCTURA_CABECERA,
+    NOMBRE_CAMPO varchar(50) NOT NULL,
+    NUM_COLUMNA int NOT NULL,
+    PRIMARY KEY (C_BANCO, NOMBRE_CAMPO)
+);
+
+INSERT INTO caja.BANCO_ESTRUCTURA_CABECERA VALUES ('002', 'BANCO DE CREDITO DEL PERU', 6), ('011', 'BBVA CONTINENTAL', 3);
+INSERT INTO caja.BANCO_ESTRUCTURA_DETALLE VALUES
+('002', 'FECHA_OPERACION', 1), ('002', 'FECHA_PROCESO', 2), ('002', 'REFERENCIA', 3),
+('002', 'CARGO', 4), ('002', 'ABONO', 5), ('002', 'OPERACION', 6),
+('011', 'FECHA_OPERACION', 1), ('011', 'REFERENCIA', 2), ('011', 'ABONO', 3),
+('011', 'CARGO', 4), ('011', 'OPERACION', 5), ('011', 'FECHA_PROCESO', 0);
+
+INSERT INTO TRANSACT_RULES (NOMBRE, SCRIPT) VALUES
+('gbl_obtener_estructura_conciliacion_cabecera', $$
+SELECT C_BANCO, NOMBRE, FILA FROM caja.BANCO_ESTRUCTURA_CABECERA WHERE C_BANCO = @C_BANCO
+$$),
+('gbl_obtener_estructura_conciliacion_detalle', $$
+SELECT NOMBRE_CAMPO, NUM_COLUMNA FROM caja.BANCO_ESTRUCTURA_DETALLE WHERE C_BANCO = @C_BANCO ORDER BY NUM_COLUMNA
+$$),
+-- Moves the staged rows into caja.BANCO_CONCILIACION for the file; importing a file again replaces its rows.
+('gbl_registrar_banco_conciliacion', $$
+DELETE FROM caja.BANCO_CONCILIACION WHERE C_EMPRESA = @C_EMPRESA AND C_ARCHIVO = @C_ARCHIVO;
+INSERT INTO caja.BANCO_CONCILIACION (C_EMPRESA, ANIO, MES, C_BANCO, C_CUENTA_BANCARIA, C_ARCHIVO, ITEM,
+    FECHA_OPERACION, FECHA_PROCESO, REFERENCIA, CARGO, ABONO, OPERACION)
+SELECT @C_EMPRESA, @ANIO, @MES, @C_BANCO, @C_CUENTA_BANCARIA, @C_ARCHIVO, ID,
+    CAST(NULLIF(trim(FECHA_OPERACION), '') AS date), CAST(NULLIF(trim(FECHA_PROCESO), '') AS date),
+    REFERENCIA, CAST(NULLIF(trim(CARGO), '') AS numeric), CAST(NULLIF(trim(ABONO), '') AS numeric), OPERACION
+FROM caja.BANCO_CONCILIACION_PROCESO ORDER BY ID
+$$);
