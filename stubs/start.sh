@@ -12,16 +12,12 @@ out="$root/stubs/out"
 mkdir -p "$out/mail"
 
 missing=""
-for package in mono-complete libgdiplus fonts-dejavu-core openssl postgresql-15 locales; do
+for package in mono-complete libgdiplus fonts-dejavu-core openssl postgresql-15; do
     dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing
-fi
-if ! locale -a 2>/dev/null | grep -qi '^en_GB.utf8$'; then
-    sed -i 's/^# *en_GB.UTF-8/en_GB.UTF-8/' /etc/locale.gen
-    locale-gen >/dev/null
 fi
 
 # PostgreSQL
