@@ -31,6 +31,11 @@ namespace tests
             if (response.Errors.Count != 0) throw new Exception(response.Errors[0]);
         }
 
+        public static string Repo(string path)
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../..", path));
+        }
+
         public static string Data(string path)
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", path);

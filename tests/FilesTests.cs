@@ -14,7 +14,7 @@ namespace tests
 {
     public class FilesTests
     {
-        public static string MailFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/out/mail"));
+        public static string MailFolder = Db.Repo("stubs/out/mail");
 
         [Fact]
         public void StoredFileIsReadBackTwiceThroughGetStream()
