@@ -65,7 +65,7 @@ namespace tests
 
             ValidaComprobante.ValidarComprobante("0000000104", "01", "048", "20512345678", "20377711188", "01", "F005", "999", "13/12/2026", "118.00", token, searchPadron: true);
 
-            Assert.Equal("0|Comprobante no informado|03|SUSPENSION TEMPORAL|20|NO HALLADO", Validation("DOCUMENTO", "C_EMPRESA = '01' AND C_DOCUMENTO = '0000000104'"));
+            Assert.Equal("0|Comprobante no informado|02|BAJA PROV. POR OFICIO|00|HABIDO", Validation("DOCUMENTO", "C_EMPRESA = '01' AND C_DOCUMENTO = '0000000104'"));
         }
 
         [Fact]
