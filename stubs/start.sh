@@ -41,14 +41,16 @@ done
 
 # Certificates for the https host names that the stand-in answers, trusted by Mono
 if [ ! -f "$out/server.crt" ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Enterprise test CA" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Enterprise test CA $(date +%s)" \
         -keyout "$out/ca.key" -out "$out/ca.crt" 2>/dev/null
     openssl req -newkey rsa:2048 -nodes -subj "/CN=stand-in" -keyout "$out/server.key" -out "$out/server.csr" 2>/dev/null
     printf 'subjectAltName=DNS:api-seguridad.sunat.gob.pe,DNS:api.sunat.gob.pe,DNS:dniruc.apisperu.com,DNS:www.sbs.gob.pe,DNS:www2.sunat.gob.pe\n' > "$out/san.ext"
     openssl x509 -req -in "$out/server.csr" -CA "$out/ca.crt" -CAkey "$out/ca.key" -CAcreateserial \
         -days 3650 -extfile "$out/san.ext" -out "$out/server.crt" 2>/dev/null
 fi
-cert-sync --quiet "$out/ca.crt" >/dev/null
+# cert-sync replaces Mono's machine store with the bundle given: the system's CAs and this one.
+cat /etc/ssl/certs/ca-certificates.crt "$out/ca.crt" > "$out/bundle.crt"
+cert-sync --quiet "$out/bundle.crt" >/dev/null
 
 # The stand-in services
 if ! (exec 3<>/dev/tcp/127.0.0.1/8881) 2>/dev/null; then
