@@ -120,6 +120,9 @@ namespace tests
 
             Assert.Equal(0L, Db.Value($"SELECT count(*) FROM DOCUMENTO WHERE C_TIPO_DOCUMENTO = '048' AND DOC_TIPO IS NOT NULL AND IND_ESTADO <> 'D' AND left(PERIODO, 4) = '{Anio}' AND FECHA_VALIDACION_SUNAT IS NULL"));
             Assert.Equal("1", Db.Value("SELECT VALIDACION_COMPROBANTE_CODIGO FROM DOCUMENTO WHERE C_EMPRESA = '02' AND C_DOCUMENTO = '0000000101'"));
+            // Another book's job validates that book's receipts.
+            Assert.Equal(1, ValidaComprobante.Jobs.JobValidarPendientesTotal("047"));
+            Assert.Equal("1", Db.Value("SELECT VALIDACION_COMPROBANTE_CODIGO FROM DOCUMENTO WHERE C_EMPRESA = '01' AND C_DOCUMENTO = '0000000105'"));
         }
     }
 }

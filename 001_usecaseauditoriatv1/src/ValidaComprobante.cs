@@ -736,7 +736,7 @@ namespace usecase.auditoriat.v1
                             {
                                 // ValidarPeriodo catches its own errors, so only failures of the
                                 // totals query reach the rethrow below.
-                                ValidarPeriodo(row["C_EMPRESA"].ToString(), "048", row["ANIO"].ToString(), row["MES_FIN"].ToString(), row["MES_FIN"].ToString(), "-");
+                                ValidarPeriodo(row["C_EMPRESA"].ToString(), libro, row["ANIO"].ToString(), row["MES_FIN"].ToString(), row["MES_FIN"].ToString(), "-");
                             }
                             items = responseQuery.result.rows.Count;
                         }
