@@ -6,5 +6,4 @@ export LANG=en_GB.UTF-8
 export http_proxy=http://127.0.0.1:8881
 export https_proxy=http://127.0.0.1:8881
 export no_proxy=127.0.0.1,localhost
-export MONO_IOMAP=all
 exec "$@"
