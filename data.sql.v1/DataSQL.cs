@@ -191,6 +191,7 @@ namespace data.sql.v1.Core
                     foreach (var address in item("email").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries)) message.To.Add(address.Trim());
                     foreach (var address in item("cc").Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries)) message.CC.Add(address.Trim());
 
+                    // The stored files are read here from W_ARCHIVO, since domain.files is built on this library.
                     var files = new DataSQL(new DataConfig.Server("SRVSQL_FILE"));
                     foreach (var token in item("attachment").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {

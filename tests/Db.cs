@@ -1,4 +1,7 @@
 using data.sql.v1.Core;
+using domain.files;
+using iTextSharp.text.pdf;
+using iTextSharp.text.pdf.parser;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -39,6 +42,17 @@ namespace tests
         public static string Data(string path)
         {
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", path);
+        }
+
+        /// <summary>
+        /// The text of the first page of a stored PDF, read as 005 reads it.
+        /// </summary>
+        public static string PdfText(string token)
+        {
+            var reader = new PdfReader(ServiceFiles.Download(token).SaveTemporal());
+            string text = PdfTextExtractor.GetTextFromPage(reader, 1, new SimpleTextExtractionStrategy());
+            reader.Close();
+            return text;
         }
 
         /// <summary>

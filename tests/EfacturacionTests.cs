@@ -1,6 +1,4 @@
 using domain.files;
-using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.parser;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -42,14 +40,6 @@ namespace tests
             return string.Join("|", node.SelectNodes(xpath, ns).Cast<XmlNode>().Select(x => x.InnerText));
         }
 
-        private static string PdfText(string token)
-        {
-            var reader = new PdfReader(ServiceFiles.Download(token).SaveTemporal());
-            string text = PdfTextExtractor.GetTextFromPage(reader, 1, new SimpleTextExtractionStrategy());
-            reader.Close();
-            return text;
-        }
-
         [Fact]
         public void JobSendsEachPendingDocumentAndStoresItsFiles()
         {
@@ -61,7 +51,7 @@ namespace tests
             Assert.Equal(3, sent["COD_ESTADO"]);
             Assert.Equal("Correo enviado correctamente.", sent["MENSAJE_CORREO"]);
             Assert.Equal("20100066603-01-F001-101.pdf", ServiceFiles.Download(sent["RUTA_ARCHIVO_PDF"].ToString()).name);
-            Assert.Contains("FACTURA ELECTRÓNICA F001-101", PdfText(sent["RUTA_ARCHIVO_PDF"].ToString()));
+            Assert.Contains("FACTURA ELECTRÓNICA F001-101", Db.PdfText(sent["RUTA_ARCHIVO_PDF"].ToString()));
             Assert.Equal("R-20100066603-01-F001-101.xml", ServiceFiles.Download(sent["RUTA_ARCHIVO_CDR"].ToString()).name);
             Assert.Equal(3, Db.Value("SELECT ESTADO_FTE FROM VENTA WHERE C_VENTA = 'V-F101'"));
             string mail = Directory.GetFiles(FilesTests.MailFolder).Select(File.ReadAllText).Last(x => x.Contains("F001-101"));
@@ -99,7 +89,7 @@ namespace tests
         [Fact]
         public void GenerarPdfStoresThePrintedDocument()
         {
-            string text = PdfText(new Invoice(2, 1).GenerarPDF());
+            string text = Db.PdfText(new Invoice(2, 1).GenerarPDF());
 
             Assert.Contains("BOLETA DE VENTA ELECTRÓNICA B001-45", text);
             Assert.Contains("1  P010  Libro de contabilidad general  1.000 UNIDAD  59.00  0.00  50.00", text);
@@ -110,12 +100,14 @@ namespace tests
         public void EnviarEmailSendsTheMailOrSaysThereIsNoAddress()
         {
             Reset();
+            Func<int> mails = () => Directory.GetFiles(FilesTests.MailFolder).Select(File.ReadAllText).Count(x => x.Contains("B001-45") && x.Contains("To: juan.perez@correo.example"));
+            int before = mails();
 
             Assert.Equal("Correo enviado correctamente.", new Invoice(2, 1).EnviarEmail());
             Assert.Equal("No se pudo enviar el correo, no existe correo.", new Invoice(5, 1).EnviarEmail());
 
             Assert.Equal("No se pudo enviar el correo, no existe correo.", Db.Value("SELECT MENSAJE_CORREO FROM COMPROBANTE WHERE ID_COMPROBANTE = 5"));
-            Assert.Contains("juan.perez@correo.example", Directory.GetFiles(FilesTests.MailFolder).Select(File.ReadAllText).Last(x => x.Contains("B001-45")));
+            Assert.Equal(before + 1, mails());
         }
 
         [Fact]

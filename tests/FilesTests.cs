@@ -1,8 +1,6 @@
 using data.sql.v1.Core;
 using data.sql.v1.DB;
 using domain.files;
-using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.parser;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -67,9 +65,7 @@ namespace tests
 
             var format = ServiceFormats.CreateFormatPDF("formato_estandar_comprobante_fte", "F001-900.pdf", "prueba", "tests", new Dictionary<string, object>() { ["cabecera"] = cabecera, ["detalle"] = detalle }, "A4");
 
-            var reader = new PdfReader(ServiceFiles.Download(format.token).SaveTemporal());
-            string text = PdfTextExtractor.GetTextFromPage(reader, 1, new SimpleTextExtractionStrategy());
-            reader.Close();
+            string text = Db.PdfText(format.token);
             Assert.Contains("RUC 20100066603", text);
             Assert.Contains("FACTURA ELECTRÓNICA F001-900", text);
             Assert.Contains("1  {cod_producto}  Consultoría contable", text);

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using usecase.sbs.v1;
 using Xunit;
 
@@ -8,11 +9,11 @@ namespace tests
     public class SbsTests
     {
         [Fact]
-        public void TipoCambioFetchesAWeekAndSavesItsRates()
+        public async Task TipoCambioFetchesAWeekAndSavesItsRates()
         {
             Db.Run("DELETE FROM TIPO_CAMBIO WHERE C_FECHA BETWEEN '2026-12-07' AND '2026-12-13'");
 
-            var result = new UI.SBS().TipoCambio("07-12-2026", "13-12-2026").Result;
+            var result = await new UI.SBS().TipoCambio("07-12-2026", "13-12-2026");
 
             Assert.True(result.success);
             Assert.Null(result.mensaje);
@@ -22,11 +23,11 @@ namespace tests
         }
 
         [Fact]
-        public void JobFetchesTodaysRate()
+        public async Task JobFetchesTodaysRate()
         {
             int expected = DateTime.Now.DayOfWeek == DayOfWeek.Saturday || DateTime.Now.DayOfWeek == DayOfWeek.Sunday ? 0 : 1;
 
-            Assert.Equal(expected, UI.Jobs.JobObtenerTipoCambioSbs().Result);
+            Assert.Equal(expected, await UI.Jobs.JobObtenerTipoCambioSbs());
         }
 
         [Fact]
