@@ -95,7 +95,7 @@ def find_receipt(key):
 
 # ---------------------------------------------------------------- billService
 
-def read_zip(content, file_name):
+def read_zip(content):
     try:
         archive = zipfile.ZipFile(io.BytesIO(base64.b64decode(content)))
         entry = next(n for n in archive.namelist() if n.lower().endswith(".xml"))
@@ -185,8 +185,7 @@ def status_answer(code, message):
     return f"<return><statusCode>{code}</statusCode><statusMessage>{escape(message)}</statusMessage></return>"
 
 
-def bill_service(body):
-    envelope = ET.fromstring(body)
+def bill_service(envelope):
     user = text(next((e for e in envelope.iter() if local(e.tag) == "UsernameToken"), None), "Username")
     password = text(next((e for e in envelope.iter() if local(e.tag) == "UsernameToken"), None), "Password")
     operation = next(iter(child(envelope, "Body")), None)
@@ -197,7 +196,7 @@ def bill_service(body):
     name, arg = local(operation.tag), lambda n: text(operation, n)
 
     if name in ("sendBill", "sendSummary"):
-        doc, entry, data = read_zip(arg("contentFile"), arg("fileName"))
+        doc, entry, data = read_zip(arg("contentFile"))
         if (local(doc.tag) in ("SummaryDocuments", "VoidedDocuments")) != (name == "sendSummary"):
             raise Fault("0151", "El nombre del archivo ZIP es incorrecto para la operacion " + name)
         file_name = arg("fileName")[:-4]
@@ -372,7 +371,7 @@ class Handler(BaseHTTPRequestHandler):
                 envelope = ET.fromstring(body)
                 operation = local(next(iter(child(envelope, "Body"))).tag)
                 try:
-                    self.answer(200, "text/xml;charset=UTF-8", soap(bill_service(body), operation))
+                    self.answer(200, "text/xml;charset=UTF-8", soap(bill_service(envelope), operation))
                 except Fault as fault:
                     self.answer(500, "text/xml;charset=UTF-8", soap_fault(fault))
             elif host == "api-seguridad.sunat.gob.pe":
