@@ -41,9 +41,9 @@ namespace jobs
 
             ["conciliacion"] = new Command { Usage = "EMPRESA ANIO MES BANCO CUENTA ARCHIVO", Run = a => ProcesarConciliacion.ProcesarFormatoConciliacion(a[0], int.Parse(a[1]), int.Parse(a[2]), a[3], a[4], a[5]) },
 
-            ["sunat-enviar"] = new Command { Usage = "USUARIO CLAVE URL XML", Run = a => SunatFacade.SendBill(a[0], a[1], a[2], a[3]) },
-            ["sunat-resumen"] = new Command { Usage = "USUARIO CLAVE URL XML", Run = a => SunatFacade.SendSummary(a[0], a[1], a[2], a[3]) },
-            ["sunat-estado"] = new Command { Usage = "USUARIO CLAVE URL XML TICKET", Run = a => SunatFacade.GetStatus(a[0], a[1], a[2], a[3], a[4]) },
+            ["sunat-enviar"] = new Command { Usage = "USUARIO CLAVE URL XML", Run = a => SunatFacade.SendBill(a[0], a[1], a[2], Path.GetFullPath(a[3])) },
+            ["sunat-resumen"] = new Command { Usage = "USUARIO CLAVE URL XML", Run = a => SunatFacade.SendSummary(a[0], a[1], a[2], Path.GetFullPath(a[3])) },
+            ["sunat-estado"] = new Command { Usage = "USUARIO CLAVE URL XML TICKET", Run = a => SunatFacade.GetStatus(a[0], a[1], a[2], Path.GetFullPath(a[3]), a[4]) },
             ["sunat-consultar"] = new Command { Usage = "USUARIO CLAVE URL RUC TIPO SERIE NUMERO FECHA IMPORTE", Run = a => new BillService(a[0], a[1], a[2]).GetStatusCdr(a[3], a[4], a[5], a[6], a[7], a[8]) },
             ["sunat-verificar"] = new Command { Usage = "USUARIO CLAVE URL ARCHIVO", Run = a => new BillService(a[0], a[1], a[2]).GetStatusCdrFile(Path.GetFileName(a[3]), Convert.ToBase64String(File.ReadAllBytes(a[3]))) },
 

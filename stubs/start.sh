@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts what the jobs and tests need, and can be run again at any time:
-# - the Debian packages the project needs, when missing;
+# - the Debian packages the project needs, when missing, and the en_GB.UTF-8 locale of env.sh;
 # - a throwaway PostgreSQL cluster (data under /tmp) on 127.0.0.1:55432 with the database
 #   `enterprise` made afresh from database/*.sql, then tests/data/*.sql;
 # - a test CA and a certificate for the outside host names (stubs/out/), trusted by Mono;
@@ -12,12 +12,17 @@ out="$root/stubs/out"
 mkdir -p "$out/mail"
 
 missing=""
-for package in mono-complete libgdiplus fonts-dejavu-core openssl postgresql-15; do
+for package in mono-complete libgdiplus fonts-dejavu-core openssl postgresql-15 locales; do
     dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing
+fi
+if ! locale -a | grep -qx en_GB.utf8; then
+    sed -i 's/^# *en_GB.UTF-8 UTF-8/en_GB.UTF-8 UTF-8/' /etc/locale.gen
+    grep -qx 'en_GB.UTF-8 UTF-8' /etc/locale.gen || echo 'en_GB.UTF-8 UTF-8' >> /etc/locale.gen
+    locale-gen >/dev/null
 fi
 
 # PostgreSQL
