@@ -1,5 +1,6 @@
 -- 002 conciliacion: bank statements staged by their bank's layout, then registered.
 CREATE TABLE caja.BANCO_CONCILIACION_PROCESO (
+    C_ARCHIVO varchar(36) NOT NULL,
     ID int NOT NULL,
     FECHA_OPERACION varchar(50),
     FECHA_PROCESO varchar(50),
@@ -55,7 +56,7 @@ $$),
 ('gbl_obtener_estructura_conciliacion_detalle', $$
 SELECT NOMBRE_CAMPO, NUM_COLUMNA FROM caja.BANCO_ESTRUCTURA_DETALLE WHERE C_BANCO = @C_BANCO ORDER BY NUM_COLUMNA
 $$),
--- Moves the staged rows into caja.BANCO_CONCILIACION for the file; importing a file again replaces its rows.
+-- Moves the file's staged rows into caja.BANCO_CONCILIACION; importing a file again replaces its rows.
 ('gbl_registrar_banco_conciliacion', $$
 DELETE FROM caja.BANCO_CONCILIACION WHERE C_EMPRESA = @C_EMPRESA AND C_ARCHIVO = @C_ARCHIVO;
 INSERT INTO caja.BANCO_CONCILIACION (C_EMPRESA, ANIO, MES, C_BANCO, C_CUENTA_BANCARIA, C_ARCHIVO, ITEM,
@@ -63,5 +64,5 @@ INSERT INTO caja.BANCO_CONCILIACION (C_EMPRESA, ANIO, MES, C_BANCO, C_CUENTA_BAN
 SELECT @C_EMPRESA, @ANIO, @MES, @C_BANCO, @C_CUENTA_BANCARIA, @C_ARCHIVO, ID,
     CAST(NULLIF(trim(FECHA_OPERACION), '') AS date), CAST(NULLIF(trim(FECHA_PROCESO), '') AS date),
     REFERENCIA, CAST(NULLIF(trim(CARGO), '') AS numeric), CAST(NULLIF(trim(ABONO), '') AS numeric), OPERACION
-FROM caja.BANCO_CONCILIACION_PROCESO ORDER BY ID
+FROM caja.BANCO_CONCILIACION_PROCESO WHERE C_ARCHIVO = CAST(@C_ARCHIVO AS varchar) ORDER BY ID
 $$);

@@ -47,18 +47,22 @@ namespace usecase.conciliacion.v1
             };
             DBResponse response0 = dataSQL.RunQuery(structure0, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField);
             DBResponse response1 = dataSQL.RunQuery(structure1, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField);
+            // The staging table holds the rows of each file under its C_ARCHIVO, so runs on other
+            // files at the same time keep their own rows.
+            List<DBRequest.ItemDBRequest> archivo = new List<DBRequest.ItemDBRequest> { new DBRequest.ItemDBRequest { name = "C_ARCHIVO", value = c_archivo } };
 
             List<Dictionary<string, object>> data = new List<Dictionary<string, object>>();
 
             try
             {
                 //Limpiando Tabla de Trabajo
-                dataSQL.RunCommand("TRUNCATE TABLE CAJA.BANCO_CONCILIACION_PROCESO");
+                dataSQL.RunCommand("DELETE FROM CAJA.BANCO_CONCILIACION_PROCESO WHERE C_ARCHIVO = @C_ARCHIVO", archivo);
 
                 //Obteniendo insumos
-                MemoryStream ms = new MemoryStream(file.content);
-                XLWorkbook book = new XLWorkbook(ms);
+                using MemoryStream ms = new MemoryStream(file.content);
+                using XLWorkbook book = new XLWorkbook(ms);
                 IXLWorksheet sheet = book.Worksheet(1);
+                int last_row = sheet.LastRowUsed()?.RowNumber() ?? 0;
 
                 // count_cols is the highest column number in the detail layout.
                 int count_cols = response1.result.rows.Max(x => Convert.ToInt32(x["NUM_COLUMNA"].ToString()));
@@ -66,9 +70,9 @@ namespace usecase.conciliacion.v1
                 //Extraccion y Formato de Datos
                 bool row_valida = true;
                 // The first data row comes from FILA in the first header-structure row, so an
-                // empty header result throws here and is returned as the message. Rows run while
-                // row < RowCount(), so the last counted row is never read.
-                for (int row = int.Parse(response0.result.rows[0]["FILA"].ToString()); row < sheet.RowCount(); row++)
+                // empty header result throws here and is returned as the message. Rows run up to
+                // the last used row of the sheet.
+                for (int row = int.Parse(response0.result.rows[0]["FILA"].ToString()); row <= last_row; row++)
                 {
                     var rowX = sheet.Row(row);
 
@@ -121,6 +125,7 @@ namespace usecase.conciliacion.v1
                     }
 
 
+                    l["C_ARCHIVO"] = c_archivo;
                     data.Add(l);
                 }
 
@@ -130,8 +135,7 @@ namespace usecase.conciliacion.v1
                     //Guardando Información
                     string msg_database = dataSQL.MasiveSaveData( "CAJA.BANCO_CONCILIACION_PROCESO", data);
 
-                    // Any message other than "OK" is not returned, so a failed bulk save also
-                    // yields "".
+                    // Any message other than "OK" is the error, and it is returned.
                     if (msg_database == "OK")
                     {
                         DBRequest register = new DBRequest
@@ -149,12 +153,16 @@ namespace usecase.conciliacion.v1
                             }
                         };
 
-                        // The registration result is not checked; "OK" is returned once the staged
-                        // rows were saved, and the table is emptied again afterwards.
+                        // "OK" is returned once the staged rows were registered, else the
+                        // registration's error; the file's staged rows are removed either way.
                         DBResponse result_register = dataSQL.RunQuery(register, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField, 2);
 
                         //Limpiando Tabla de Trabajo
-                        dataSQL.RunCommand("TRUNCATE TABLE CAJA.BANCO_CONCILIACION_PROCESO");
+                        dataSQL.RunCommand("DELETE FROM CAJA.BANCO_CONCILIACION_PROCESO WHERE C_ARCHIVO = @C_ARCHIVO", archivo);
+                        result = result_register.Errors.Count == 0 ? msg_database : result_register.Errors[0];
+                    }
+                    else
+                    {
                         result = msg_database;
                     }
                 }
