@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using usecase.solver.v1;
 using Xunit;
 
@@ -38,6 +40,24 @@ namespace tests
             Assert.Equal(455.25m, Db.Value("SELECT TOTAL FROM solver.VENTA WHERE C_VENTA = 'V0007'"));
             Assert.Equal("VENTAS REGIONES", Db.Value("SELECT NOMBRE FROM solver.UNIDAD_NEGOCIO WHERE C_UNIDAD_NEGOCIO = '120'"));
             Assert.Equal("1*  2*  3E 42P01: relation \"solver.no_existe\" does not exist", string.Join("  ", Db.Rows("SELECT C_ORDEN, IND_ESTADO, ERRORES FROM solver.integracion ORDER BY C_ORDEN").Select(x => $"{x["C_ORDEN"]}{x["IND_ESTADO"]}{(x["ERRORES"] is string e ? " " + e : "")}")));
+        }
+
+        [Fact]
+        public void SincronizacionMarksTheRowsUnderAnotherCulture()
+        {
+            Db.Run("UPDATE solver.integracion SET IND_ESTADO = 'P', ERRORES = NULL, FECHA_PROCESO = NULL");
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("ko-KR");
+            try
+            {
+                Assert.Equal(3, ProcesarInformacion.ProcesarSincronizacionSolver());
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+
+            Assert.Equal("1* True  2* True  3E True", string.Join("  ", Db.Rows("SELECT C_ORDEN, IND_ESTADO, FECHA_PROCESO::date = CURRENT_DATE AS HOY FROM solver.integracion ORDER BY C_ORDEN").Select(x => $"{x["C_ORDEN"]}{x["IND_ESTADO"]} {x["HOY"]}")));
         }
     }
 }

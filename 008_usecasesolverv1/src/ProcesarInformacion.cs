@@ -3,6 +3,7 @@ using data.sql.v1.DB;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using static data.sql.v1.Core.DataConfig;
 
 namespace usecase.solver.v1
@@ -22,6 +23,8 @@ namespace usecase.solver.v1
             };
 
             data.sql.v1.DB.DBResponse query_1 = miscDB.RunQuery(request_1);
+            if (query_1.Errors.Count != 0)
+                throw new Exception(query_1.Errors[0]);
             List<string> sqls = new List<string>();
             foreach (Dictionary<string, object> row_1 in query_1.result.rows)
             {
@@ -90,8 +93,10 @@ namespace usecase.solver.v1
                         }
 
                             var fecha = Convert.ToDateTime(row_1["C_FECHA"].ToString());
-                            var whereClauseUpdate =string.Format("C_EMPRESA='{0}' and CONVERT(varchar,C_FECHA,20)='{1}' and C_ORDEN='{2}' and C_PAGINA='{3}' and TABLE_NAME='{4}'", row_1["C_EMPRESA"].ToString().Replace("'", "''"), fecha.ToString("yyyy-MM-dd HH:mm:ss"), row_1["C_ORDEN"].ToString().Replace("'", "''"), row_1["C_PAGINA"].ToString().Replace("'", "''"), row_1["TABLE_NAME"].ToString().Replace("'", "''"));
-                            DBResponse query_5 = miscDB.RunQuery(string.Format("UPDATE solver.integracion SET IND_ESTADO='*',FECHA_PROCESO='{0}' WHERE {1}", DateTime.Now, whereClauseUpdate));
+                            var whereClauseUpdate =string.Format("C_EMPRESA='{0}' and CONVERT(varchar,C_FECHA,20)='{1}' and C_ORDEN='{2}' and C_PAGINA='{3}' and TABLE_NAME='{4}'", row_1["C_EMPRESA"].ToString().Replace("'", "''"), fecha.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), row_1["C_ORDEN"].ToString().Replace("'", "''"), row_1["C_PAGINA"].ToString().Replace("'", "''"), row_1["TABLE_NAME"].ToString().Replace("'", "''"));
+                            DBResponse query_5 = miscDB.RunQuery(string.Format("UPDATE solver.integracion SET IND_ESTADO='*',FECHA_PROCESO=@FECHA_PROCESO WHERE {0}", whereClauseUpdate), new List<DBRequest.ItemDBRequest>() { new DBRequest.ItemDBRequest() { name = "FECHA_PROCESO", value = DateTime.Now } });
+                            if (query_5.Errors.Count != 0)
+                                throw new Exception(query_5.Errors[0]);
 
 
 
@@ -99,8 +104,8 @@ namespace usecase.solver.v1
                 catch (Exception ex)
                 {
                     var fecha = Convert.ToDateTime(row_1["C_FECHA"].ToString());
-                    var whereClauseUpdate = string.Format("C_EMPRESA='{0}' and CONVERT(varchar,C_FECHA,20)='{1}' and C_ORDEN='{2}' and C_PAGINA='{3}' and TABLE_NAME='{4}'", row_1["C_EMPRESA"].ToString().Replace("'", "''"), fecha.ToString("yyyy-MM-dd HH:mm:ss"), row_1["C_ORDEN"].ToString().Replace("'", "''"), row_1["C_PAGINA"].ToString().Replace("'", "''"), row_1["TABLE_NAME"].ToString().Replace("'", "''"));
-                    DBResponse query_5 = miscDB.RunQuery(string.Format("UPDATE solver.integracion SET IND_ESTADO='E',FECHA_PROCESO='{0}',ERRORES='{2}' WHERE {1}", DateTime.Now, whereClauseUpdate, (ex.Message ?? "").Replace("'", "''")));
+                    var whereClauseUpdate = string.Format("C_EMPRESA='{0}' and CONVERT(varchar,C_FECHA,20)='{1}' and C_ORDEN='{2}' and C_PAGINA='{3}' and TABLE_NAME='{4}'", row_1["C_EMPRESA"].ToString().Replace("'", "''"), fecha.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), row_1["C_ORDEN"].ToString().Replace("'", "''"), row_1["C_PAGINA"].ToString().Replace("'", "''"), row_1["TABLE_NAME"].ToString().Replace("'", "''"));
+                    DBResponse query_5 = miscDB.RunQuery(string.Format("UPDATE solver.integracion SET IND_ESTADO='E',FECHA_PROCESO=@FECHA_PROCESO,ERRORES='{1}' WHERE {0}", whereClauseUpdate, (ex.Message ?? "").Replace("'", "''")), new List<DBRequest.ItemDBRequest>() { new DBRequest.ItemDBRequest() { name = "FECHA_PROCESO", value = DateTime.Now } });
 
                 }
             }
