@@ -7,7 +7,7 @@ HTTP on 127.0.0.1:8881:
   - The HTTP/HTTPS proxy that stubs/env.sh names: plain http requests with an absolute URI, and
     https CONNECT tunnels whose TLS it ends itself (certificate from stubs/start.sh). It answers
     for SUNAT's OAuth token and validarcomprobante API, the DNI API, the SBS exchange-rate page
-    and the padron download.
+    (over https only) and the padron download.
 SMTP on 127.0.0.1:2525: each message is stored as a .eml file under stubs/out/mail/.
 
 Every answer is computed from the request and from stubs/registry.json (SOL users, API clients,
@@ -380,7 +380,7 @@ class Handler(BaseHTTPRequestHandler):
                 self.answer(*validar_comprobante(self.headers, body))
             elif host == "dniruc.apisperu.com" and url.path.startswith("/api/v1/dni/"):
                 self.answer(*dni(url.path, query))
-            elif host == "www.sbs.gob.pe":
+            elif host == "www.sbs.gob.pe" and self.tunnel_host:
                 self.answer(*sbs_page(query))
             elif host == "www2.sunat.gob.pe" and url.path.endswith(".zip"):
                 self.answer(*padron())

@@ -110,7 +110,7 @@ namespace usecase.sbs.v1
                     ServicePointManager.ServerCertificateValidationCallback = (senderX, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     ServicePointManager.MaxServicePointIdleTime = 2000;
-                    var URL = "http://www.sbs.gob.pe/app/stats/seriesH-tipo_cambio_moneda_excel.asp?fecha1=" + fecha_inicio + "&fecha2=" + fecha_fin + "&moneda=02";
+                    var URL = "https://www.sbs.gob.pe/app/stats/seriesH-tipo_cambio_moneda_excel.asp?fecha1=" + fecha_inicio + "&fecha2=" + fecha_fin + "&moneda=02";
 
                     CookieContainer cookies = new CookieContainer();
                     string DATA = "";
@@ -118,8 +118,8 @@ namespace usecase.sbs.v1
                     handler.CookieContainer = cookies;
                     handler.UseCookies = true;
                     handler.AllowAutoRedirect = true;
-                    var _client = new HttpClient(handler);
-                    var response = await _client.GetAsync(URL);
+                    using var _client = new HttpClient(handler);
+                    using var response = await _client.GetAsync(URL);
                     if (response.IsSuccessStatusCode)
                     {
                         DATA = await response.Content.ReadAsStringAsync();
