@@ -119,14 +119,18 @@ namespace tests
             listener.Start();
             Task.Run(() =>
             {
-                var context = listener.GetContext();
-                byte[] body = Encoding.UTF8.GetBytes("<soap-env:Envelope xmlns:soap-env='http://schemas.xmlsoap.org/soap/envelope/'><soap-env:Body><soap-env:Fault><faultcode>soap-env:Server</faultcode><faultstring>0109</faultstring><detail><message>El sistema no puede responder su solicitud</message></detail></soap-env:Fault></soap-env:Body></soap-env:Envelope>");
-                context.Response.StatusCode = 500;
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
+                foreach (string answer in new[] { "<soap-env:Envelope xmlns:soap-env='http://schemas.xmlsoap.org/soap/envelope/'><soap-env:Body><soap-env:Fault><faultcode>soap-env:Server</faultcode><faultstring>0109</faultstring><detail><message>El sistema no puede responder su solicitud</message></detail></soap-env:Fault></soap-env:Body></soap-env:Envelope>", "<html><body>502 Bad Gateway<br></body></html>" })
+                {
+                    var context = listener.GetContext();
+                    byte[] body = Encoding.UTF8.GetBytes(answer);
+                    context.Response.StatusCode = answer.StartsWith("<html>") ? 502 : 500;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
             });
 
             var withMessage = new BillService(User, Password, "http://127.0.0.1:18882/").GetStatus("1");
+            var htmlPage = new BillService(User, Password, "http://127.0.0.1:18882/").GetStatus("1");
             var withoutMessage = new BillService(User, "mala", Url).GetStatus("1");
             var noAnswer = new BillService(User, Password, "http://127.0.0.1:9/billService").GetStatus("1");
             listener.Stop();
@@ -134,6 +138,15 @@ namespace tests
             Assert.Equal("1 soap-env:Server|0109|El sistema no puede responder su solicitud", $"{withMessage.Estado} {withMessage.ResponseText}");
             Assert.Equal("1 soap-env:Client.0102|Usuario o contrasena incorrectos soap-env:Client.0102", $"{withoutMessage.Estado} {withoutMessage.ResponseText} {withoutMessage.StatusCode}");
             Assert.Equal("0 Ha ocurrido un error al conectar con SUNAT vuelva a intentarlo.", $"{noAnswer.Estado} {noAnswer.ResponseText}");
+            Assert.Equal("0 Ha ocurrido un error al conectar con SUNAT vuelva a intentarlo.", $"{htmlPage.Estado} {htmlPage.ResponseText}");
+        }
+
+        [Fact]
+        public void BillServiceSendsValuesHoldingXmlMarkup()
+        {
+            var result = new BillService(User, Password, Url).GetStatus("1&<2>");
+
+            Assert.Equal("1 soap-env:Client.0127|El ticket no existe", $"{result.Estado} {result.ResponseText}");
         }
     }
 }

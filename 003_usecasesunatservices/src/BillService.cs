@@ -5,6 +5,7 @@ namespace usecase.sunat.services
     using System.Net;
     using System.Text;
     using System.IO;
+    using System.Security;
 
     /// <summary>
     /// Wraps the tax authority's SOAP operations. Every call builds a complete envelope with
@@ -90,8 +91,8 @@ namespace usecase.sunat.services
 
         private XmlDocument _GetXmlTemplateSendBill(string filename, string contentFile)
         {
-            // Values go into the markup by string.Format with no escaping. A value holding '<' or
-            // '&' makes LoadXml throw, and a value holding '{' or '}' is fine because it is an
+            // Values go into the markup by string.Format, escaped for XML, so a value holding '<'
+            // or '&' is sent as text, and a value holding '{' or '}' is fine because it is an
             // argument, not the format.
             string xmlTemplate =
             string.Format(@"<soapenv:Envelope xmlns:soapenv='http://schemas.xmlsoap.org/soap/envelope/' xmlns:ser='http://service.sunat.gob.pe' xmlns:wsse='http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd'>
@@ -110,10 +111,10 @@ namespace usecase.sunat.services
                         </ser:sendBill>
                     </soapenv:Body>
                 </soapenv:Envelope>",
-                    _username,
-                    _password,
-                    filename,
-                    contentFile
+                    SecurityElement.Escape(_username),
+                    SecurityElement.Escape(_password),
+                    SecurityElement.Escape(filename),
+                    SecurityElement.Escape(contentFile)
             );
 
             // The template is parsed and not just sent as text, so malformed markup throws here,
@@ -142,10 +143,10 @@ namespace usecase.sunat.services
                         </ser:sendSummary>
                     </soapenv:Body>
                 </soapenv:Envelope>",
-                    _username,
-                    _password,
-                    filename,
-                    contentFile
+                    SecurityElement.Escape(_username),
+                    SecurityElement.Escape(_password),
+                    SecurityElement.Escape(filename),
+                    SecurityElement.Escape(contentFile)
             );
 
             XmlDocument doc = new XmlDocument();
@@ -171,9 +172,9 @@ namespace usecase.sunat.services
                         </ser:getStatus>
                     </soapenv:Body>
                 </soapenv:Envelope>",
-                    _username,
-                    _password,
-                    ticket
+                    SecurityElement.Escape(_username),
+                    SecurityElement.Escape(_password),
+                    SecurityElement.Escape(ticket)
             );
 
             XmlDocument doc = new XmlDocument();
@@ -183,8 +184,7 @@ namespace usecase.sunat.services
 
         private XmlDocument _GetXmlTemplateGetStatusCdr(string rucEmisor, string tipoComprobante, string serieComprobante, string nroComprobante, string fechaEmision, string importeTotal)
         {
-            // Attribute values are single-quoted, so quotes in the arguments do not break the
-            // namespaces, but element text is not escaped either.
+            // Attribute values are single-quoted, and the arguments are escaped as element text.
             string xmlTemplate =
             string.Format(@"<soapenv:Envelope xmlns:ser='http://service.sunat.gob.pe' 
                 xmlns:soapenv='http://schemas.xmlsoap.org/soap/envelope/'
@@ -211,14 +211,14 @@ namespace usecase.sunat.services
                       </ser:validaCDPcriterios>
                    </soapenv:Body>
             </soapenv:Envelope>",
-                _username,
-                _password,
-                rucEmisor,
-                tipoComprobante,
-                serieComprobante,
-                nroComprobante,
-                fechaEmision,
-                importeTotal
+                SecurityElement.Escape(_username),
+                SecurityElement.Escape(_password),
+                SecurityElement.Escape(rucEmisor),
+                SecurityElement.Escape(tipoComprobante),
+                SecurityElement.Escape(serieComprobante),
+                SecurityElement.Escape(nroComprobante),
+                SecurityElement.Escape(fechaEmision),
+                SecurityElement.Escape(importeTotal)
             );
 
             XmlDocument doc = new XmlDocument();
@@ -250,10 +250,10 @@ namespace usecase.sunat.services
                       </ser:verificaCPEarchivo>
                    </soapenv:Body>
             </soapenv:Envelope>",
-                _username,
-                _password,
-                fileName,
-                contentFileBase64
+                SecurityElement.Escape(_username),
+                SecurityElement.Escape(_password),
+                SecurityElement.Escape(fileName),
+                SecurityElement.Escape(contentFileBase64)
             );
 
             XmlDocument doc = new XmlDocument();
@@ -322,11 +322,9 @@ namespace usecase.sunat.services
             try
             {
                 HttpWebRequest request = _CreateHttpClient(data);
-                // The request stream is closed by hand, so an exception from Write leaves it open
-                // until collection.
-                Stream stream = request.GetRequestStream();
-                stream.Write(data, 0, data.Length);
-                stream.Close();
+                // The request stream is closed when Write returns or throws.
+                using (Stream stream = request.GetRequestStream())
+                    stream.Write(data, 0, data.Length);
 
                 // actual web method call
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
@@ -415,9 +413,9 @@ namespace usecase.sunat.services
                             using (StreamReader strmError = new StreamReader(streamError))
                             {
                                 s = strmError.ReadToEnd();
-                                // A non-XML error body, such as an HTML page, makes LoadXml throw
-                                // out of the catch block.
-                                xmlFallo.LoadXml(@s);
+                                // A non-XML error body, such as an HTML page, leaves xmlFallo
+                                // empty, and the code falls through to Estado 0.
+                                try { xmlFallo.LoadXml(@s); } catch (XmlException) { }
                             }
                         }
                     }
