@@ -1,4 +1,6 @@
+using domain.files;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using usecase.archivos.v1;
 using Xunit;
@@ -63,6 +65,26 @@ namespace tests
             Assert.Equal("LE20100066603202612001401000011111.txt X X X Registro de Ventas e ingresos", Documents("063", "DOC_NUMERO, DOC_TXT, DOC_XPLE, DOC_PDF, COMENTARIO"));
             Assert.Equal(3, Files("063").Split('|').Length);
             Assert.Contains("{\"2_LE20100066603202611001401000011111.txt\":[\"El xml de ventas no pertenece al periodo [2026-12].\"]}", Process("PLE"));
+        }
+
+        [Fact]
+        public void PleSkipsTextsAndPdfsWhoseNamesAreShorterThanABooks()
+        {
+            Clean("063");
+            string folder = Db.Copy("ple/LE20100066603202612001401000011111.txt");
+            File.WriteAllText(Path.Combine(folder, "leeme.txt"), "Libros de diciembre");
+            File.WriteAllText(Path.Combine(folder, "resumen.pdf"), "%PDF-1.4");
+            string zip = Path.Combine(Db.Copy(), "ple_otros.zip");
+            ZipFile.CreateFromDirectory(folder, zip);
+            string archivo = ServiceFiles.Upload(zip, "PLE", "tests", false).token;
+            Db.Run("DELETE FROM DOCUMENTO_PROCESO WHERE C_PROCESO = '0002'; INSERT INTO DOCUMENTO_PROCESO (C_EMPRESA, C_TIPO, C_PROCESO, PERIODO, C_ARCHIVO_PROCESO, NO_EXTRACT_ZIP, C_USUARIO_REGISTRO, COMENTARIO, IND_AUDITORIAT, IND_ESTADO, FEC_REGISTRO)"
+                + $" VALUES ('01', 'PLE', '0002', '2026-12', '{archivo}', '', 'jperez', 'PLE con otros archivos', 'S', '*', now())");
+
+            DocumentAccount.ProcesarDocumento("01", "PLE", "0002");
+
+            Assert.Equal("LE20100066603202612001401000011111.txt X", Documents("063", "DOC_NUMERO, DOC_TXT"));
+            Assert.Equal("* {}", string.Join(" ", Db.Rows("SELECT IND_ESTADO, ERRORES_PROCESO FROM DOCUMENTO_PROCESO WHERE C_PROCESO = '0002'")[0].Values));
+            Db.Run("DELETE FROM DOCUMENTO_PROCESO WHERE C_PROCESO = '0002'");
         }
 
         [Fact]

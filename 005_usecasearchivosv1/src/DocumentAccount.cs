@@ -755,6 +755,8 @@ namespace usecase.archivos.v1
                 int year = Convert.ToInt32((data["PERIODO"].ToString()).Substring(0, 4));
                 int month = Convert.ToInt32((data["PERIODO"].ToString()).Substring(5));
 
+                // A name shorter than a PLE book's is no book, and is skipped like any other text.
+                if (Path.GetFileName(file).Length < 27) continue;
                 string val_0 = Path.GetFileName(file).Substring(0, 2);//Préfijo
                 string val_1 = Path.GetFileName(file).Substring(2, 11);//Ruc
                 string val_3 = Path.GetFileName(file).Substring(13, 6);//Periodo
@@ -923,6 +925,7 @@ namespace usecase.archivos.v1
                                 {
                                     foreach (string xple in xples_list)
                                     {
+                                        if (System.IO.Path.GetFileName(xple).Length < 27) continue;
                                         string val_0_0 = System.IO.Path.GetFileName(xple).Substring(0, 23);//Identificador
                                         string val_0_1 = System.IO.Path.GetFileName(file).Substring(0, 23);//Identificador
 
@@ -970,6 +973,7 @@ namespace usecase.archivos.v1
                                 {
                                     foreach (string pdf in pdfs_list)
                                     {
+                                        if (System.IO.Path.GetFileName(pdf).Length < 27) continue;
                                         string val_0_0 = System.IO.Path.GetFileName(pdf).Substring(0, 23);//Identificador
                                         string val_0_1 = System.IO.Path.GetFileName(file).Substring(0, 23);//Identificador
 
