@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Text;
+using domain.files;
 using usecase.auditoriat.v1;
 using Xunit;
 
@@ -109,6 +111,24 @@ namespace tests
             Assert.Equal("F001-150 PEN 950.00 171.00 1121.00|F010-5 USD 4200.00 720.00 4920.00", lines("064"));
             Assert.Equal(0L, Db.Value("SELECT count(*) FROM DOCUMENTO_PROCESO_MASIVO"));
             Assert.Equal("A 4 4|A 2 2", string.Join("|", Db.Rows("SELECT IND_ESTADO, TOTAL, AVANCE FROM auditoria.CHECKLIST WHERE C_CHECKLIST LIKE 'CHK-PLE-%' ORDER BY C_CHECKLIST DESC").ConvertAll(x => string.Join(" ", x.Values))));
+        }
+
+        [Fact]
+        public void ValidarPleReportsALineItCannotRead()
+        {
+            string path = Path.Combine(Db.Copy(), "LE20601234567" + DateTime.Now.ToString("yyyyMM") + "000801000011111.txt");
+            File.WriteAllText(path, "20261200|C001|M1|03/12/2026\n");
+            string archivo = ServiceFiles.Upload(path, "PLE", "tests", false).token;
+            Db.Run("INSERT INTO DOCUMENTO (C_EMPRESA, C_DOCUMENTO, C_TIPO_DOCUMENTO, PERIODO, C_USUARIO, FEC_ENV, IND_ESTADO, DOC_TXT) VALUES ('02', '0000000901', '064', to_char(now(), 'YYYY-MM'), 'auditor', now(), 'P', 'X');"
+                + $"INSERT INTO DOCUMENTO_DETALLE (C_EMPRESA, C_DOCUMENTO, C_ITEM, C_TIPO_DOCUMENTO, C_ARCHIVO, FEC_CARGA) VALUES ('02', '0000000901', '001', '064', '{archivo}', now())");
+            try
+            {
+                Assert.Throws<IndexOutOfRangeException>(() => ValidaComprobante.ValidarPLE("02", "com", Anio, Mes, Mes, "-"));
+            }
+            finally
+            {
+                Db.Run("DELETE FROM DOCUMENTO_DETALLE WHERE C_EMPRESA = '02' AND C_DOCUMENTO = '0000000901'; DELETE FROM DOCUMENTO WHERE C_EMPRESA = '02' AND C_DOCUMENTO = '0000000901'");
+            }
         }
 
         [Fact]

@@ -74,9 +74,14 @@ namespace usecase.auditoriat.v1
                         }
                     }
                 }
+                else
+                {
+                    throw new Exception(responseQuery.Errors[0]);
+                }
             }
             catch (Exception e)
             {
+                throw;
             }
         }
         /// <summary>
@@ -105,8 +110,8 @@ namespace usecase.auditoriat.v1
                 {
                     if (responseQuery.result.rows.Count > 0)
                     {
-                        // Any exception, including one from a single row, ends the whole loop
-                        // silently. In that case the checklist never reaches "A".
+                        // Any exception, including one from a single row, ends the whole loop and
+                        // reaches the caller. In that case the checklist never reaches "A".
                         string tokenAccess = ObtenerAccessToken();
                         CheckListAuditoria.SetStatus(checklist, "#");
                         CheckListAuditoria.SetTotal(checklist, responseQuery.result.rowsCount);
@@ -134,6 +139,7 @@ namespace usecase.auditoriat.v1
             }
             catch (Exception e)
             {
+                throw;
             }
         }
         /// <summary>
@@ -279,7 +285,7 @@ namespace usecase.auditoriat.v1
 
                 // OAuth2 client-credentials grant, sent as a form-urlencoded body. The client id
                 // appears both here and in the token URL path.
-                var req_param = $"grant_type=client_credentials&scope=https://api.sunat.gob.pe/v1/contribuyente/contribuyentes&client_id={user}&client_secret={pass}";
+                var req_param = $"grant_type=client_credentials&scope=https://api.sunat.gob.pe/v1/contribuyente/contribuyentes&client_id={Uri.EscapeDataString(user)}&client_secret={Uri.EscapeDataString(pass)}";
                 var byteData = Encoding.UTF8.GetBytes(req_param);
                 var req = (HttpWebRequest)WebRequest.Create($"https://api-seguridad.sunat.gob.pe/v1/clientesextranet/{user}/oauth2/token/");
                 req.Method = "POST";
@@ -703,6 +709,9 @@ namespace usecase.auditoriat.v1
             }
             catch (Exception e)
             {
+                // A line that cannot be read stops the import before anything is saved, and the
+                // error reaches the caller.
+                throw;
             }
         }
         #region JOBS
@@ -734,8 +743,8 @@ namespace usecase.auditoriat.v1
                         {
                             foreach (var row in responseQuery.result.rows)
                             {
-                                // ValidarPeriodo catches its own errors, so only failures of the
-                                // totals query reach the rethrow below.
+                                // A failure of ValidarPeriodo, like one of the totals query, reaches
+                                // the rethrow below.
                                 ValidarPeriodo(row["C_EMPRESA"].ToString(), libro, row["ANIO"].ToString(), row["MES_FIN"].ToString(), row["MES_FIN"].ToString(), "-");
                             }
                             items = responseQuery.result.rows.Count;
