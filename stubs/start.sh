@@ -12,7 +12,7 @@ out="$root/stubs/out"
 mkdir -p "$out/mail"
 
 missing=""
-for package in mono-complete libgdiplus fonts-dejavu-core openssl postgresql-15 locales; do
+for package in mono-complete libgdiplus fonts-dejavu-core openssl postgresql-15 locales xmlsec1; do
     dpkg -s "$package" >/dev/null 2>&1 || missing="$missing $package"
 done
 if [ -n "$missing" ]; then

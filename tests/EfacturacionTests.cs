@@ -1,10 +1,15 @@
 using domain.files;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Xml;
 using usecase.efacturacion.v1;
 using usecase.efacturacion.v1.Helper;
@@ -178,10 +183,62 @@ namespace tests
         }
 
         [Fact]
+        public void BajaJobsKeepTheErrorOfASendThatGaveNoTicket()
+        {
+            Reset();
+            var listener = new HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:18883/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    var context = listener.GetContext();
+                    string operation = Regex.Match(new StreamReader(context.Request.InputStream).ReadToEnd(), "<ser:(\\w+)>").Groups[1].Value;
+                    byte[] body = Encoding.UTF8.GetBytes($"<soap-env:Envelope xmlns:soap-env='http://schemas.xmlsoap.org/soap/envelope/'><soap-env:Body><soap-env:Fault><faultcode>soap-env:Server</faultcode><faultstring>{operation}</faultstring></soap-env:Fault></soap-env:Body></soap-env:Envelope>");
+                    context.Response.StatusCode = 500;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                }
+            });
+            Db.Run("UPDATE EMISOR SET SERVICIO_SUNAT = 'http://127.0.0.1:18883/billService' WHERE ID_EMISOR = 1");
+            try
+            {
+                Assert.Equal(1, VoidedDocuments.Jobs.ProcesarComprobantesPendientes());
+                Assert.Equal(1, SummaryDocument.Jobs.ProcesarComprobantesPendientes());
+            }
+            finally
+            {
+                Db.Run("UPDATE EMISOR SET SERVICIO_SUNAT = 'http://127.0.0.1:8881/ol-ti-itcpfegem-beta/billService' WHERE ID_EMISOR = 1");
+                listener.Stop();
+            }
+
+            Assert.Equal("0 soap-env:Server|sendSummary|0 soap-env:Server|sendSummary", string.Join("|", Db.Rows("SELECT ESTADO, ULTIMO_ERROR FROM COMUNICADOBAJA ORDER BY ID_COMUNICADOBAJA").Select(x => $"{x["ESTADO"]} {x["ULTIMO_ERROR"]}")));
+        }
+
+        [Fact]
+        public void GenerarXmlOfASummaryWithoutItsNamespaceStoresTheError()
+        {
+            Db.Run("UPDATE PARAMETRO SET CODIGO = 'SIN_NAME_SPACE_RC' WHERE CODIGO = 'NAME_SPACE_RC'");
+            SummaryDocument summary;
+            try
+            {
+                summary = new SummaryDocument(1, 1);
+            }
+            finally
+            {
+                Db.Run("UPDATE PARAMETRO SET CODIGO = 'NAME_SPACE_RC' WHERE CODIGO = 'SIN_NAME_SPACE_RC'");
+            }
+
+            Assert.Equal("", summary.GenerarXML());
+            Assert.Equal("0 No ha configurado el namespace para el tipo de documento:[RC]", $"{summary.Estado} {summary.UltimoError}");
+        }
+
+        [Fact]
         public void PadronIsDownloadedAndLoadedInBatches()
         {
             string folder = Db.Copy();
-            using (var zip = new ZipArchive(new MemoryStream(PadronRucs.DescargarPadron("http://www2.sunat.gob.pe/padron_reducido_ruc.zip").ToArray())))
+            using (var zip = new ZipArchive(PadronRucs.DescargarPadron("http://www2.sunat.gob.pe/padron_reducido_ruc.zip")))
                 zip.ExtractToDirectory(folder);
 
             PadronRucs.ProcesarPadron(Path.Combine(folder, "padron_reducido_ruc.txt"), 2);
@@ -213,6 +270,39 @@ namespace tests
             var signed = new System.Security.Cryptography.Xml.SignedXml(xml);
             signed.LoadXml(signature);
             Assert.True(signed.CheckSignature());
+        }
+
+        [Fact]
+        public void SignXmlGivesASignatureThatXmlsec1VerifiesWithoutDsOnTheRootOrWhitespace()
+        {
+            string pem = Path.Combine(Db.Copy(), "C21062546004.pem");
+            var certificate = new X509Certificate2(File.ReadAllBytes(Db.Repo("007_usecaseefacturacionv1/src/Resources/C21062546004.pfx")), "Emisor2024");
+            File.WriteAllText(pem, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+
+            foreach (var change in new Func<string, string>[] { x => x.Replace(" xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\"", ""), x => Regex.Replace(x, ">\\s+<", "><") })
+            {
+                string path = Path.Combine(Db.Copy("ubl/20100066603-01-F001-95.xml"), "20100066603-01-F001-95.xml");
+                File.WriteAllText(path, change(File.ReadAllText(path)));
+                new XmlCertificate(File.ReadAllBytes(Db.Repo("007_usecaseefacturacionv1/src/Resources/C21062546004.pfx")), "Emisor2024").SignXml(path);
+
+                var xmlsec1 = Process.Start(new ProcessStartInfo("xmlsec1", $"--verify --enabled-key-data rsa --pubkey-cert-pem \"{pem}\" \"{path}\"") { UseShellExecute = false, RedirectStandardError = true });
+                string output = xmlsec1.StandardError.ReadToEnd();
+                xmlsec1.WaitForExit();
+                Assert.True(xmlsec1.ExitCode == 0, output);
+            }
+        }
+
+        [Fact]
+        public void XmlGroupsTheIscOfSeveralLinesInOneSubtotal()
+        {
+            var invoice = new Invoice(1, 1);
+            foreach (var (orden, baseIsc) in new[] { (3, 1000m), (4, 500m) })
+                invoice.DetalleComprobante.Add(new Dictionary<string, object>(invoice.DetalleComprobante[0], StringComparer.OrdinalIgnoreCase) { ["detalle_orden"] = orden, ["sistema_isc"] = 10m, ["base_isc"] = baseIsc, ["monto_isc"] = baseIsc / 10 });
+
+            var (xml, ns) = Xml(new XmlGenerate("01", "2.1", InvoiceNamespace).CreateDocument(invoice.Comprobante, invoice.DetalleComprobante, invoice.CuotasComprobante));
+
+            Assert.Equal("1500.00:150.00", string.Join("|", xml.SelectNodes("/u:Invoice/cac:TaxTotal/cac:TaxSubtotal[.//cac:TaxScheme/cbc:ID = '2000']", ns).Cast<XmlNode>()
+                .Select(x => $"{Texts(x, "cbc:TaxableAmount", ns)}:{Texts(x, "cbc:TaxAmount", ns)}")));
         }
 
         [Fact]

@@ -208,11 +208,10 @@ namespace usecase.efacturacion.v1
         public string GenerarXML()
         {
             string _tipoDocumento = Comprobante["tipo_documento_comprobante"].ToString();
-            // These lookups assume the parameters were loaded and both codes exist. A missing code
-            // makes FirstOrDefault return null, and reading Valor then throws outside the try
-            // block.
-            string _version = _parametros.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL").Valor;
-            string _namespace = _parametros.FirstOrDefault(x => x.Codigo == "NAME_SPACE_" + _tipoDocumento).Valor;
+            // A code that is missing, or parameters that were not loaded, give an empty value, and
+            // an empty namespace is recorded by the catch below.
+            string _version = _parametros?.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL")?.Valor ?? "";
+            string _namespace = _parametros?.FirstOrDefault(x => x.Codigo == "NAME_SPACE_" + _tipoDocumento)?.Valor ?? "";
             string _tempFolder = AppDomain.CurrentDomain.BaseDirectory;
             _GeneratePathArchivoXml = "";
             try
@@ -286,9 +285,10 @@ namespace usecase.efacturacion.v1
                 // path.
                 _GeneratePathArchivoPdf = token.token;
             }
-            catch
+            catch (Exception ex)
             {
                 _GeneratePathArchivoPdf = "";
+                _UltimoError = ex.Message;
             }
             return _GeneratePathArchivoPdf;
         }
@@ -302,11 +302,11 @@ namespace usecase.efacturacion.v1
             ResultSendBill result = new ResultSendBill();
             _GeneratePathArchivoCDR = "";
             // The CDR step needs the XML path. If none is set yet, the XML is generated first. If
-            // that fails, the path stays empty and the download below throws, which the catch
-            // records as an error.
+            // that fails, nothing is sent, and the XML's error stays recorded with state 0.
             if (_GeneratePathArchivoXml.Length == 0)
             {
                 GenerarXML();
+                if (_GeneratePathArchivoXml.Length == 0) return _GeneratePathArchivoCDR;
             }
             try
             {

@@ -45,10 +45,10 @@ namespace usecase.efacturacion.v1
             httpReq.Headers.Add("xRange", "bytes " + newPosition.ToString() + "-");
 
             // Recuperar la respuesta HTTP
-            HttpWebResponse httpRes = (HttpWebResponse)httpReq.GetResponse();
+            using HttpWebResponse httpRes = (HttpWebResponse)httpReq.GetResponse();
 
             // Obtener el flujo de la respuesta
-            Stream stream = httpRes.GetResponseStream();
+            using Stream stream = httpRes.GetResponseStream();
 
             // Descargar en la secuencia de los datos por bloques de 1024 bytes
             var buffer = new byte[1024];
@@ -60,7 +60,8 @@ namespace usecase.efacturacion.v1
                 memStream.Write(buffer, 0, bytesSize);
             }
             memStream.Flush();
-            memStream.Close();
+            // The stream is handed back open, ready to be read from its start.
+            memStream.Position = 0;
 
             Utils.WriteLogToFile(string.Format("Termino Descarga Padron Sunat a las {0}", DateTime.Now.ToLongTimeString()));
             if (Utils.IsConsolePresent())

@@ -158,9 +158,9 @@ namespace usecase.efacturacion.v1
 
             string _tipoDocumento = _comprobante["tipo_documento_comprobante"].ToString();
 
-            string _versionUbl = _parametros.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL").Valor;
+            string _versionUbl = _parametros?.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL")?.Valor ?? "";
 
-            string _nameSpace = _parametros.FirstOrDefault(x => x.Codigo == "NAME_SPACE_" + _tipoDocumento).Valor;
+            string _nameSpace = _parametros?.FirstOrDefault(x => x.Codigo == "NAME_SPACE_" + _tipoDocumento)?.Valor ?? "";
 
              string _resPath = AppDomain.CurrentDomain.BaseDirectory;
 
@@ -482,10 +482,11 @@ namespace usecase.efacturacion.v1
 
                             // The order matters. CheckTicket needs the ticket set by
                             // GenerarTicket, and it overwrites state, error and CDR, so the saved
-                            // values come from the status check.
+                            // values come from the status check; it runs only when a ticket came
+                            // back, so a failed send keeps its own error.
                             SummaryDocument.GenerarXML();
                             SummaryDocument.GenerarTicket();
-                            SummaryDocument.CheckTicket();
+                            if (SummaryDocument._Estado == 3) SummaryDocument.CheckTicket();
                             SummaryDocument.ActualizarComprobante();
 
                             if (global.helper.Utils.IsConsolePresent())

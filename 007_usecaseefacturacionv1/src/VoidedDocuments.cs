@@ -135,11 +135,10 @@ namespace usecase.efacturacion.v1
         public String GenerarXML()
         {
             String tipoDocumento = _comprobante["tipo_documento_comprobante"].ToString();
-            // FirstOrDefault returns null when a code is missing, so .Valor throws here, before
-            // the try block, and the exception reaches the caller instead of being stored in
-            // UltimoError.
-            String idVersionActualUranspo = _parametros.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL").Valor;
-            String nameSpace = _parametros.FirstOrDefault(x => x.Codigo == "NAME_SPACE_"+tipoDocumento).Valor;
+            // A missing code gives an empty value, so a missing namespace is stored in UltimoError
+            // by the try block below.
+            String idVersionActualUranspo = _parametros?.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL")?.Valor ?? "";
+            String nameSpace = _parametros?.FirstOrDefault(x => x.Codigo == "NAME_SPACE_"+tipoDocumento)?.Valor ?? "";
             String RutaFuenteDatos = AppDomain.CurrentDomain.BaseDirectory;
 
             // Cleared before the attempt so a failed build never leaves a stale path that
@@ -400,7 +399,7 @@ namespace usecase.efacturacion.v1
         #region JOBS
         /// <summary>
         /// Batch entry point. Each pending cancellation runs build, send, status check and save in
-        /// that order; CheckTicket depends on the ticket set by GenerarTicket.
+        /// that order; CheckTicket depends on the ticket set by GenerarTicket, and runs only with one.
         /// </summary>
         public static class Jobs
         {
@@ -428,7 +427,8 @@ namespace usecase.efacturacion.v1
                             VoidedDocuments _comprobante = new VoidedDocuments(id_comunicado_baja, id_emisor);
                             _comprobante.GenerarXML();
                             _comprobante.GenerarTicket();
-                            _comprobante.CheckTicket();
+                            // Without a ticket there is no status to ask for, and the send's error stays.
+                            if (_comprobante._Estado == 3) _comprobante.CheckTicket();
                             _comprobante.ActualizarComprobante();
                             if (@global.helper.Utils.IsConsolePresent())
                             {

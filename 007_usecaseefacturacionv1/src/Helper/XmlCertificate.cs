@@ -56,6 +56,9 @@ namespace usecase.efacturacion.v1.Helper
         {
             try
             {
+                // The signature is written with the ds prefix, so the root declares it before the
+                // signature is computed, and SignedInfo is hashed with the namespaces it is read with.
+                _xmlDocument.DocumentElement.SetAttribute("xmlns:ds", "http://www.w3.org/2000/09/xmldsig#");
                 SignedXml signedXml = new SignedXml(_xmlDocument);
 
                 // The signature Id must equal the text of cac:Signature/cbc:ID; _GetSignatureID
@@ -90,8 +93,8 @@ namespace usecase.efacturacion.v1.Helper
                 signedXml.ComputeSignature();
 
                 XmlElement xmlDigitalSignature = signedXml.GetXml();
-                // The prefix is set after ComputeSignature, so the digest over SignedInfo is
-                // computed without the prefix.
+                // The prefix is set after ComputeSignature on the Signature element alone; SignedInfo
+                // keeps its default namespace, as it was hashed.
                 xmlDigitalSignature.Prefix = "ds";
 
                 // The signature goes first inside the first ext:ExtensionContent. If that element
@@ -99,7 +102,8 @@ namespace usecase.efacturacion.v1.Helper
                 XmlElement extensionContent = _GetExtensionContent(_xmlDocument);
                 extensionContent.PrependChild(_xmlDocument.ImportNode(xmlDigitalSignature, true));
 
-                _xmlDocument.PreserveWhitespace = false;
+                // Whitespace is kept as it was signed, so saving does not reformat the document.
+                _xmlDocument.PreserveWhitespace = true;
                 // The signed document is written back only when it was loaded from a path; the
                 // XmlDocument overload returns it in memory.
                 if (xmlFilePath != "") _xmlDocument.Save(xmlFilePath);

@@ -359,7 +359,7 @@ namespace usecase.efacturacion.v1.Helper
                                         CodigoTributo = "2000",
                                         NombreTributo = "ISC",
                                         CodigoTriburoInternacional = "EXC",
-                                        CodigoInternoAfectacion = comprobante_detalle["codigo_interno_afectacion"].ToString()
+                                        CodigoInternoAfectacion = "S"
                                     });
                                 }
                                 else
