@@ -275,15 +275,16 @@ namespace tests
         [Fact]
         public void SignXmlGivesASignatureThatXmlsec1VerifiesWithoutDsOnTheRootOrWhitespace()
         {
+            byte[] pfx = File.ReadAllBytes(Db.Repo("007_usecaseefacturacionv1/src/Resources/C21062546004.pfx"));
             string pem = Path.Combine(Db.Copy(), "C21062546004.pem");
-            var certificate = new X509Certificate2(File.ReadAllBytes(Db.Repo("007_usecaseefacturacionv1/src/Resources/C21062546004.pfx")), "Emisor2024");
+            var certificate = new X509Certificate2(pfx, "Emisor2024");
             File.WriteAllText(pem, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
 
             foreach (var change in new Func<string, string>[] { x => x.Replace(" xmlns:ds=\"http://www.w3.org/2000/09/xmldsig#\"", ""), x => Regex.Replace(x, ">\\s+<", "><") })
             {
                 string path = Path.Combine(Db.Copy("ubl/20100066603-01-F001-95.xml"), "20100066603-01-F001-95.xml");
                 File.WriteAllText(path, change(File.ReadAllText(path)));
-                new XmlCertificate(File.ReadAllBytes(Db.Repo("007_usecaseefacturacionv1/src/Resources/C21062546004.pfx")), "Emisor2024").SignXml(path);
+                new XmlCertificate(pfx, "Emisor2024").SignXml(path);
 
                 var xmlsec1 = Process.Start(new ProcessStartInfo("xmlsec1", $"--verify --enabled-key-data rsa --pubkey-cert-pem \"{pem}\" \"{path}\"") { UseShellExecute = false, RedirectStandardError = true });
                 string output = xmlsec1.StandardError.ReadToEnd();
