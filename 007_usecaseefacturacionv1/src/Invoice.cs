@@ -308,10 +308,11 @@ namespace usecase.efacturacion.v1
                 GenerarXML();
                 if (_GeneratePathArchivoXml.Length == 0) return _GeneratePathArchivoCDR;
             }
+            string Path_file_Local = "";
             try
             {
                 FileResult file = ServiceFiles.Download(_GeneratePathArchivoXml);
-                string Path_file_Local = file.SaveTemporal();
+                Path_file_Local = file.SaveTemporal();
                 result=SunatFacade.SendBill(usuario, password, urlBillService, Path_file_Local);
                 // Every result code except 3 leaves the state at 0. Codes 1 and 2 still keep the
                 // returned receipt path, so a receipt file can be uploaded even when the state is
@@ -348,10 +349,6 @@ namespace usecase.efacturacion.v1
                     file = ServiceFiles.Upload(_GeneratePathArchivoCDR, string.Format("Generado por FTE {0}", DateTime.Now), "FTE-SOLVER", true);
                     _GeneratePathArchivoCDR = file.token;
                 }
-
-                // This removes the whole temporary folder the downloaded XML was saved into. It is
-                // skipped when an exception occurs earlier in the try block.
-                Directory.Delete(System.IO.Path.GetDirectoryName(Path_file_Local), true);
             }
             catch (Exception ex)
             {
@@ -361,6 +358,12 @@ namespace usecase.efacturacion.v1
                 _Estado = 0;
                 _GeneratePathArchivoCDR = "";
                 _UltimoError = ex.Message + " | " + ex.StackTrace;
+            }
+            finally
+            {
+                // This removes the whole temporary folder the downloaded XML was saved into, also
+                // when the send or the upload failed.
+                if (Path_file_Local.Length != 0) Directory.Delete(System.IO.Path.GetDirectoryName(Path_file_Local), true);
             }
             return _GeneratePathArchivoCDR;
         }

@@ -215,10 +215,11 @@ namespace usecase.efacturacion.v1
                 GenerarXML();
             }
 
+            string _pathFile = "";
             try
             {
                 var _file = domain.files.ServiceFiles.Download(this._GeneratePathArchivoXml, "SRVSQL_FILE", "W_ARCHIVO");
-                string _pathFile = _file.SaveTemporal();
+                _pathFile = _file.SaveTemporal();
 
                 _result = usecase.sunat.services.SunatFacade.SendSummary(ruc, usuario, password, _pathFile);
 
@@ -260,15 +261,18 @@ namespace usecase.efacturacion.v1
                     this._GeneratePathArchivoCDR = _file.token;
                 }
 
-                // Deletes the whole folder that contains the temporary copy, not just the file.
-                Directory.Delete(Path.GetDirectoryName(_pathFile), true);
-
             }
             catch (Exception ex)
             {
                 this._Estado = 0;
                 this._GeneratePathArchivoCDR = "";
                 this._UltimoError = ex.Message;
+            }
+            finally
+            {
+                // Deletes the whole folder that contains the temporary copy, not just the file,
+                // also when the send or the upload failed.
+                if (_pathFile.Length != 0) Directory.Delete(Path.GetDirectoryName(_pathFile), true);
             }
 
             return _GeneratePathArchivoCDR;
@@ -291,10 +295,11 @@ namespace usecase.efacturacion.v1
                 GenerarXML();
             }
 
+            string _pathFile = "";
             try
             {
                 var _file = domain.files.ServiceFiles.Download(this._GeneratePathArchivoXml, "SRVSQL_FILE", "W_ARCHIVO");
-                string _pathFile = _file.SaveTemporal();
+                _pathFile = _file.SaveTemporal();
 
                 // Uses the ticket kept from GenerarTicket on this same instance. Results are
                 // mapped to states exactly as in GenerarTicket, but the ticket is left unchanged.
@@ -332,14 +337,16 @@ namespace usecase.efacturacion.v1
                     this._GeneratePathArchivoCDR = _file.token;
                 }
 
-                Directory.Delete(Path.GetDirectoryName(_pathFile), true);
-
             }
             catch (Exception ex)
             {
                 this._Estado = 0;
                 this._GeneratePathArchivoCDR = "";
                 this._UltimoError = ex.Message;
+            }
+            finally
+            {
+                if (_pathFile.Length != 0) Directory.Delete(Path.GetDirectoryName(_pathFile), true);
             }
 
             return _GeneratePathArchivoCDR;

@@ -189,10 +189,11 @@ namespace usecase.efacturacion.v1
                 this.GenerarXML();
             }
 
+            var tempPahtArchivoXml = "";
             try
             {
                 var file = domain.files.ServiceFiles.Download(_GeneratePathArchivoXml, "SRVSQL_FILE");
-                var tempPahtArchivoXml = file.SaveTemporal();
+                tempPahtArchivoXml = file.SaveTemporal();
 
                 respuesta = usecase.sunat.services.SunatFacade.SendSummary(usuario_sol, clave_sol, servicio_soap, tempPahtArchivoXml);
                 if (respuesta.Estado == 0)
@@ -228,16 +229,18 @@ namespace usecase.efacturacion.v1
                     file = domain.files.ServiceFiles.Upload(_GeneratePathArchivoCDR, string.Format("Generado por FTE {0}",DateTime.Now), "FTE-SOLVER", true);
                     _GeneratePathArchivoCDR = file.token;
                 }
-
-                // Removes the whole temporary folder that holds the downloaded XML. It is skipped
-                // when anything above throws, which leaves that folder on disk.
-                Directory.Delete(Path.GetDirectoryName(tempPahtArchivoXml), true);
             }
             catch (Exception e)
             {
                 _Estado = 0;
                 _GeneratePathArchivoCDR = "";
                 _UltimoError = e.Message;
+            }
+            finally
+            {
+                // Removes the whole temporary folder that holds the downloaded XML, also when the
+                // send or the upload above threw.
+                if (tempPahtArchivoXml.Length != 0) Directory.Delete(Path.GetDirectoryName(tempPahtArchivoXml), true);
             }
 
             return _GeneratePathArchivoCDR;
@@ -260,10 +263,11 @@ namespace usecase.efacturacion.v1
                 this.GenerarXML();
             }
 
+            var tempPahtArchivoXml = "";
             try
             {
                 var file = domain.files.ServiceFiles.Download(_GeneratePathArchivoXml, "SRVSQL_FILE");
-                var tempPahtArchivoXml = file.SaveTemporal();
+                tempPahtArchivoXml = file.SaveTemporal();
                 respuesta = usecase.sunat.services.SunatFacade.GetStatus(usuario_sol, clave_sol, servicio_soap, tempPahtArchivoXml,_NroTicket);
                 if (respuesta.Estado == 0)
                 {
@@ -295,14 +299,16 @@ namespace usecase.efacturacion.v1
                     file = domain.files.ServiceFiles.Upload(_GeneratePathArchivoCDR, string.Format("Generado por FTE {0}", DateTime.Now), "FTE-SOLVER", true);
                     _GeneratePathArchivoCDR = file.token;
                 }
-
-                Directory.Delete(Path.GetDirectoryName(tempPahtArchivoXml), true);
             }
             catch (Exception e)
             {
                 _Estado = 0;
                 _GeneratePathArchivoCDR = "";
                 _UltimoError = e.Message;
+            }
+            finally
+            {
+                if (tempPahtArchivoXml.Length != 0) Directory.Delete(Path.GetDirectoryName(tempPahtArchivoXml), true);
             }
             return _GeneratePathArchivoCDR;
         }
