@@ -56,7 +56,7 @@ namespace usecase.archivos.v1
             {
                 foreach (Dictionary<string, object> data in response.result.rows as List<Dictionary<string, object>>)
                 {
-                    String path_temp = "";
+                    var path_temp = new List<string>();
                     sql.UpdateData(new DBRequest()
                     {
                         type = (int)DBRequest.BehaviorDataMode.Update,
@@ -109,6 +109,8 @@ namespace usecase.archivos.v1
                                 var archivo_multimedia = ServiceFiles.Download(archivo, "SRVSQL_FILE", "W_ARCHIVO");
                                 var zip_path = archivo_multimedia.SaveTemporal();
                                 var archivos = get_files(Path.GetDirectoryName(zip_path), extract_zip, true);
+                                path_temp.Add(Path.GetDirectoryName(zip_path));
+                                path_temp.AddRange(archivos.Select(Path.GetDirectoryName));
                                 archivos_full = archivos_full.Concat(archivos).ToList();
                             }
                         }
@@ -212,7 +214,7 @@ namespace usecase.archivos.v1
                     }
                         }, false);
 
-                        if (Directory.Exists(path_temp)) Directory.Delete(path_temp, true);
+                        foreach (var dir in path_temp) if (Directory.Exists(dir)) Directory.Delete(dir, true);
                     }
                     catch(Exception ex)
                     {
@@ -486,8 +488,15 @@ namespace usecase.archivos.v1
                                 {
                                     PdfReader reader = new PdfReader(pdf.NombreArchivo);
                                     ITextExtractionStrategy strategy = new SimpleTextExtractionStrategy();
-                                    var currentPageContent = PdfTextExtractor.GetTextFromPage(reader, 1, strategy);
-                                    reader.Close();
+                                    string currentPageContent;
+                                    try
+                                    {
+                                        currentPageContent = PdfTextExtractor.GetTextFromPage(reader, 1, strategy);
+                                    }
+                                    finally
+                                    {
+                                        reader.Close();
+                                    }
                                     if (currentPageContent.Contains(data_file_xml["ruc_supplier"].ToString()))
                                     {
                                         if (currentPageContent.Contains(numero_data[1]))
