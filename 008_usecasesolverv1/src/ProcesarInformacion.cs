@@ -53,7 +53,8 @@ namespace usecase.solver.v1
                             foreach (Dictionary<string, object> row_2 in query_2.result.rows)
                             {
                                 if (whereClause.Length != 0) whereClause += " AND ";
-                                whereClause += row_2["COLUMN_NAME"].ToString() + "='" + table_data[row_2["COLUMN_NAME"].ToString()].ToString().Replace("'", "''") + "'";
+                                object key = table_data[row_2["COLUMN_NAME"].ToString()];
+                                whereClause += row_2["COLUMN_NAME"].ToString() + "='" + (key is DateTime ? ((DateTime)key).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : Convert.ToString(key, CultureInfo.InvariantCulture)).Replace("'", "''") + "'";
                             }
                             var queryscript = string.Format("SELECT * FROM {0} WHERE {1}", row_1["TABLE_NAME"].ToString(), whereClause);
 
@@ -106,6 +107,8 @@ namespace usecase.solver.v1
                     var fecha = Convert.ToDateTime(row_1["C_FECHA"].ToString());
                     var whereClauseUpdate = string.Format("C_EMPRESA='{0}' and CONVERT(varchar,C_FECHA,20)='{1}' and C_ORDEN='{2}' and C_PAGINA='{3}' and TABLE_NAME='{4}'", row_1["C_EMPRESA"].ToString().Replace("'", "''"), fecha.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), row_1["C_ORDEN"].ToString().Replace("'", "''"), row_1["C_PAGINA"].ToString().Replace("'", "''"), row_1["TABLE_NAME"].ToString().Replace("'", "''"));
                     DBResponse query_5 = miscDB.RunQuery(string.Format("UPDATE solver.integracion SET IND_ESTADO='E',FECHA_PROCESO=@FECHA_PROCESO,ERRORES='{1}' WHERE {0}", whereClauseUpdate, (ex.Message ?? "").Replace("'", "''")), new List<DBRequest.ItemDBRequest>() { new DBRequest.ItemDBRequest() { name = "FECHA_PROCESO", value = DateTime.Now } });
+                    if (query_5.Errors.Count != 0)
+                        throw new Exception(query_5.Errors[0], ex);
 
                 }
             }
