@@ -191,44 +191,50 @@ namespace usecase.auditoriat.v1
                     // helper takes a file path.
                     var download = domain.files.ServiceFiles.Download(item["C_ARCHIVO"].ToString(), "SRVSQL_FILE", "W_ARCHIVO");
                     string tempFile = download.SaveTemporal();
-                    var processedValues = @global.helper.XML.Helper.Abrir_xml_fte(tempFile, "cac:AccountingCustomerParty");
-
-                    if (processedValues.ContainsKey("conceptos"))
+                    try
                     {
-                        List<Dictionary<string, Object>> conceptos = processedValues["conceptos"] as List<Dictionary<string, Object>>;
-                        // C_ITEM restarts at 1 for every document, so the key is C_DOCUMENTO plus
-                        // C_ITEM. For example, three lines give 1, 2, 3.
-                        int cont = 0;
-                        foreach (Dictionary<string, object> concepto in conceptos)
+                        var processedValues = @global.helper.XML.Helper.Abrir_xml_fte(tempFile, "cac:AccountingCustomerParty");
+
+                        if (processedValues.ContainsKey("conceptos"))
                         {
-                            cont++;
-                            masive.Add(new Dictionary<string, object>
+                            List<Dictionary<string, Object>> conceptos = processedValues["conceptos"] as List<Dictionary<string, Object>>;
+                            // C_ITEM restarts at 1 for every document, so the key is C_DOCUMENTO plus
+                            // C_ITEM. For example, three lines give 1, 2, 3.
+                            int cont = 0;
+                            foreach (Dictionary<string, object> concepto in conceptos)
                             {
-                                ["C_EMPRESA"] = item["C_EMPRESA"],
-                                ["C_DOCUMENTO"] = item["C_DOCUMENTO"],
-                                ["C_ITEM"] = cont,
-                                ["ORDEN"] = concepto["orden"],
-                                ["DESCRIPCION"] = concepto["concepto"],
-                                ["BASE_IMPONIBLE"] = concepto["baseImpuesto"],
-                                ["IGV"] = concepto["impuesto"],
-                                ["CANT"] = concepto["cantidad"],
-                                ["COD_ARTICULO"] = concepto["cod_concepto"],
-                                ["FEC_PROCESO"] = DateTime.Now,
-                                ["AllowanceChargeReasonCode"] = concepto["AllowanceChargeReasonCode"],
-                                ["MultiplierFactorNumeric"] = concepto["MultiplierFactorNumeric"],
-                                ["Amount"] = concepto["Amount"],
-                                ["BaseAmount"] = concepto["BaseAmount"],
-                                ["PRECIO_ITEM"] = concepto["precio_item"],
-                                ["PERIODO"] = item["PERIODO"],
-                                ["JSON_XML_ITEM"] = concepto["json_item"],
-                            });
+                                cont++;
+                                masive.Add(new Dictionary<string, object>
+                                {
+                                    ["C_EMPRESA"] = item["C_EMPRESA"],
+                                    ["C_DOCUMENTO"] = item["C_DOCUMENTO"],
+                                    ["C_ITEM"] = cont,
+                                    ["ORDEN"] = concepto["orden"],
+                                    ["DESCRIPCION"] = concepto["concepto"],
+                                    ["BASE_IMPONIBLE"] = concepto["baseImpuesto"],
+                                    ["IGV"] = concepto["impuesto"],
+                                    ["CANT"] = concepto["cantidad"],
+                                    ["COD_ARTICULO"] = concepto["cod_concepto"],
+                                    ["FEC_PROCESO"] = DateTime.Now,
+                                    ["AllowanceChargeReasonCode"] = concepto["AllowanceChargeReasonCode"],
+                                    ["MultiplierFactorNumeric"] = concepto["MultiplierFactorNumeric"],
+                                    ["Amount"] = concepto["Amount"],
+                                    ["BaseAmount"] = concepto["BaseAmount"],
+                                    ["PRECIO_ITEM"] = concepto["precio_item"],
+                                    ["PERIODO"] = item["PERIODO"],
+                                    ["JSON_XML_ITEM"] = concepto["json_item"],
+                                });
+                            }
                         }
                     }
-                    if (File.Exists(tempFile))
+                    finally
                     {
-                        // The whole temporary folder is deleted, not only the file, so
-                        // SaveTemporal is expected to give each download its own folder.
-                        Directory.Delete(Path.GetDirectoryName(tempFile), true);
+                        if (File.Exists(tempFile))
+                        {
+                            // The whole temporary folder is deleted, not only the file, so
+                            // SaveTemporal is expected to give each download its own folder.
+                            Directory.Delete(Path.GetDirectoryName(tempFile), true);
+                        }
                     }
                     CheckListAuditoria.SetStep(checklist);
                 }
@@ -653,8 +659,9 @@ namespace usecase.auditoriat.v1
                                         // Amounts not in PEN are divided by the exchange rate. For
                                         // example, a base of 120 at a rate of 3.75 gives 32. The
                                         // currency, IGV and total columns must hold parseable
-                                        // values on this path.
-                                        if (!dictionary_ple["DOC_MONEDA"].Equals("PEN"))
+                                        // values on this path. A line without a rate keeps its
+                                        // amounts as they are.
+                                        if (!dictionary_ple["DOC_MONEDA"].Equals("PEN") && (float)dictionary_ple["NOMBRE_SUPPLIER"] != 0)
                                         {
                                             float tipocambio = float.Parse(dictionary_ple["NOMBRE_SUPPLIER"].ToString());
                                             dictionary_ple["DOC_BASE"] = (opgravadas / tipocambio);
