@@ -275,7 +275,7 @@ namespace tests
         [Fact]
         public void SignXmlGivesASignatureThatXmlsec1VerifiesWithoutDsOnTheRootOrWhitespace()
         {
-            byte[] pfx = File.ReadAllBytes(Db.Repo("007_usecaseefacturacionv1/src/Resources/C21062546004.pfx"));
+            byte[] pfx = File.ReadAllBytes(Db.Repo("usecase.efacturacion.v1/src/Resources/C21062546004.pfx"));
             string pem = Path.Combine(Db.Copy(), "C21062546004.pem");
             var certificate = new X509Certificate2(pfx, "Emisor2024");
             File.WriteAllText(pem, "-----BEGIN CERTIFICATE-----\n" + Convert.ToBase64String(certificate.RawData, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");

@@ -19,7 +19,7 @@ namespace tests
         public static string Signed(string file)
         {
             string path = Path.Combine(Db.Copy(file), Path.GetFileName(file));
-            new XmlCertificate(File.ReadAllBytes(Db.Repo("007_usecaseefacturacionv1/src/Resources/C21062546004.pfx")), "Emisor2024").SignXml(path);
+            new XmlCertificate(File.ReadAllBytes(Db.Repo("usecase.efacturacion.v1/src/Resources/C21062546004.pfx")), "Emisor2024").SignXml(path);
             return path;
         }
 
