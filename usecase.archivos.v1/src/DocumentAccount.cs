@@ -54,7 +54,7 @@ namespace usecase.archivos.v1
             var response = sql.RunQuery(dbrequest, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 1, false, null);
             if (response.result.rowsCount != 0)
             {
-                foreach (Dictionary<string, object> data in response.result.rows as List<Dictionary<string, object>>)
+                foreach (Dictionary<string, object> data in response.result.rows)
                 {
                     var path_temp = new List<string>();
                     sql.UpdateData(new DBRequest()
@@ -280,7 +280,7 @@ namespace usecase.archivos.v1
             var response = sql.RunQuery(dbrequest, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 1, false, null);
             if (response.result.rowsCount != 0)
             {
-                foreach (Dictionary<string, object> data in response.result.rows as List<Dictionary<string, object>>)
+                foreach (Dictionary<string, object> data in response.result.rows)
                 {
                     //Procesando =------------------------------
                     ProcesarDocumento(data["C_EMPRESA"].ToString(), data["C_TIPO"].ToString(), data["C_PROCESO"].ToString());
@@ -357,7 +357,7 @@ namespace usecase.archivos.v1
                                         {
                                             if (value_response.result.rowsCount != 0)
                                             {
-                                                foreach (Dictionary<string, object> data_empresa in value_response.result.rows as List<Dictionary<string, object>>)
+                                                foreach (Dictionary<string, object> data_empresa in value_response.result.rows)
                                                 {
                                                     if (data_empresa["NRO_DOCUMENTO"].ToString() == file_work.DataXML["ruc_supplier"].ToString())
                                                     {

@@ -608,9 +608,9 @@ namespace usecase.auditoriat.v1
                                     // column i of the line. Parameter rows with an empty
                                     // CODIGO_PARAMETRO_2 skip their column. A line with fewer
                                     // fields than there are parameter rows throws.
-                                    for (int i = 0; i < ((List<Dictionary<string, object>>)responseParam.result.rows).Count; i++)
+                                    for (int i = 0; i < responseParam.result.rows.Count; i++)
                                     {
-                                        Dictionary<string, object> param = ((List<Dictionary<string, object>>)responseParam.result.rows)[i];
+                                        Dictionary<string, object> param = responseParam.result.rows[i];
                                         if (param["CODIGO_PARAMETRO_2"] != null && !string.IsNullOrEmpty(param["CODIGO_PARAMETRO_2"].ToString()))
                                         {
                                             dictionary_ple[param["CODIGO_PARAMETRO_2"].ToString()] = values[i];

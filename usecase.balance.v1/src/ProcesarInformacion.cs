@@ -51,7 +51,7 @@ namespace usecase.balance.v1
                 DBResponse _response = _sql_misc.RunQuery(request, _sql_misc.ConfigServer._transactRules, _sql_misc.ConfigServer._transactField);
                 // Only the parameter row whose CODIGO_PARAMETRO_3 is "00" describes the layout. If
                 // no such row exists, the [0] index throws and the reading is marked "E".
-                List<Dictionary<string, object>> parametrosContenido = ((List<Dictionary<string, object>>)_response.result.rows).FindAll((x => x["CODIGO_PARAMETRO_3"].ToString().Equals("00")));
+                List<Dictionary<string, object>> parametrosContenido = _response.result.rows.FindAll((x => x["CODIGO_PARAMETRO_3"].ToString().Equals("00")));
                 // CONTENIDO holds the field widths and CAMPOS the field names; they are paired by
                 // position. A width that is not an integer throws, and so does a name list shorter
                 // than the width list.
@@ -358,9 +358,9 @@ namespace usecase.balance.v1
                 // failing.
                 if (_response.Errors.Count == 0)
                 {
-                    if (((List<Dictionary<string, object>>)_response.result.rows).Count > 0)
+                    if (_response.result.rows.Count > 0)
                     {
-                        return ((List<Dictionary<string, object>>)_response.result.rows)[0]["ID_PACIENTE"].ToString();
+                        return _response.result.rows[0]["ID_PACIENTE"].ToString();
                     }
                 }
 
@@ -385,9 +385,9 @@ namespace usecase.balance.v1
                 _response = _sql_misc.RunQuery(request_balance, _sql_misc.ConfigServer._transactRules, _sql_misc.ConfigServer._transactField);
                 if (_response.Errors.Count == 0)
                 {
-                    if (((List<Dictionary<string, object>>)_response.result.rows).Count > 0)
+                    if (_response.result.rows.Count > 0)
                     {
-                        return ((List<Dictionary<string, object>>)_response.result.rows)[0]["ID_PACIENTE"].ToString();
+                        return _response.result.rows[0]["ID_PACIENTE"].ToString();
                     }
                 }
 
@@ -447,7 +447,7 @@ namespace usecase.balance.v1
                 _response = _sql_misc.RunQuery(request_balance, _sql_misc.ConfigServer._transactRules, _sql_misc.ConfigServer._transactField);
                 if (_response.Errors.Count == 0)
                 {
-                    if (((List<Dictionary<string, object>>)_response.result.rows).Count > 0)
+                    if (_response.result.rows.Count > 0)
                     {
                         // A successful registration also marks the integration row for the
                         // reference id as processed.
@@ -484,7 +484,7 @@ namespace usecase.balance.v1
                         });
 
 
-                        return ((List<Dictionary<string, object>>)_response.result.rows)[0]["ID_PACIENTE"].ToString();
+                        return _response.result.rows[0]["ID_PACIENTE"].ToString();
                     }
                 }
             }
@@ -518,8 +518,8 @@ namespace usecase.balance.v1
             DBResponse _response = _sql_misc.RunQuery(request, _sql_misc.ConfigServer._transactRules, _sql_misc.ConfigServer._transactField);
             if (_response.Errors.Count == 0)
             {
-                if (((List<Dictionary<string, object>>)_response.result.rows).Count > 0)
-                    return ((List<Dictionary<string, object>>)_response.result.rows)[0];
+                if (_response.result.rows.Count > 0)
+                    return _response.result.rows[0];
             }
             return null;
         }
@@ -632,7 +632,7 @@ namespace usecase.balance.v1
 
             DataSQL _sql_misc = new DataSQL(new DataConfig.Server(""));
             DBResponse _response = _sql_misc.RunQuery(request, _sql_misc.ConfigServer._transactRules, _sql_misc.ConfigServer._transactField);
-            string Token = ((List<Dictionary<string, object>>)_response.result.rows)[0]["CODIGO_PARAMETRO"].ToString();
+            string Token = _response.result.rows[0]["CODIGO_PARAMETRO"].ToString();
 
             //CONSUMO DEL SERVICIO
             ServicePointManager.UseNagleAlgorithm = true;
@@ -684,16 +684,16 @@ namespace usecase.balance.v1
                 DataSQL _sql_balance = new DataSQL(new DataConfig.Server("") { name_connectionStrings = "SRVSQL_MISC" });
                 DBResponse _response = _sql_balance.RunQuery(request, _sql_balance.ConfigServer._transactRules, _sql_balance.ConfigServer._transactField);
 
-                if (((List<Dictionary<string, object>>)_response.result.rows).Count > 0)
+                if (_response.result.rows.Count > 0)
                 {
                     //Recorrer cada archivo
-                    foreach (Dictionary<string, object> triaje in (List<Dictionary<string, object>>)_response.result.rows)
+                    foreach (Dictionary<string, object> triaje in _response.result.rows)
                     {
                         //Procesar lectura
                         ProcesarInformacionPorId(triaje["ID"].ToString());
                     }
 
-                    return ((List<Dictionary<string, object>>)_response.result.rows).Count;
+                    return _response.result.rows.Count;
                 } else
                 {
                     return 0;

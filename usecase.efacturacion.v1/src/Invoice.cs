@@ -80,7 +80,7 @@ namespace usecase.efacturacion.v1
             if (dbresponse.Errors.Count == 0)
             {
                 List<Parametro> parametros = new List<Parametro>();
-                List<Dictionary<string, object>> result = (List<Dictionary<string, object>>)dbresponse.result.rows;
+                List<Dictionary<string, object>> result = dbresponse.result.rows;
                 foreach (Dictionary<string, object> row in result)
                 {
                     parametros.Add(new Parametro
@@ -139,7 +139,7 @@ namespace usecase.efacturacion.v1
             // throw KeyNotFoundException.
             if (dbresponse.result.rowsCount != 0)
             {
-                Comprobante = ((List<Dictionary<string, object>>)dbresponse.result.rows)[0];
+                Comprobante = dbresponse.result.rows[0];
                 // When the header has no customer name and the identity document type is "6", name
                 // and address are filled from a separate lookup by document number. This lookup
                 // uses the default server config, not ConnectionDB. If it returns no row, both
@@ -158,20 +158,20 @@ namespace usecase.efacturacion.v1
                     {
                         // These overwritten values are what ActualizarComprobante later writes to
                         // NOMBRE_ADQUIRENTE and DOMICILIO_FISCAL_ADQUIRENTE.
-                        Comprobante["cliente_razon_social_comprobante"] = ((List<Dictionary<string, object>>)dbresponseRUC.result.rows)[0]["RAZON_SOCIAL"];
-                        Comprobante["cliente_direccion_comprobante"] = ((List<Dictionary<string, object>>)dbresponseRUC.result.rows)[0]["DIRECCION"];
+                        Comprobante["cliente_razon_social_comprobante"] = dbresponseRUC.result.rows[0]["RAZON_SOCIAL"];
+                        Comprobante["cliente_direccion_comprobante"] = dbresponseRUC.result.rows[0]["DIRECCION"];
                     }
                 }
             }
             // Each list is replaced only when rows came back. Otherwise the empty list from the
             // field initializer is kept, so callers never see null here.
             if (dbresponseDetalle.result.rowsCount != 0)
-                DetalleComprobante = (List<Dictionary<string, object>>)dbresponseDetalle.result.rows;
+                DetalleComprobante = dbresponseDetalle.result.rows;
             if (dbresponseCuotas.result.rowsCount != 0)
-                CuotasComprobante = (List<Dictionary<string, object>>)dbresponseCuotas.result.rows;
+                CuotasComprobante = dbresponseCuotas.result.rows;
             if (dbresponseAnticipos.result.rowsCount != 0)
             {
-                List<Dictionary<string, object>> anticipos = (List<Dictionary<string, object>>)dbresponseAnticipos.result.rows;
+                List<Dictionary<string, object>> anticipos = dbresponseAnticipos.result.rows;
                 // The raw advance rows are also kept on the header under lista_anticipos, so
                 // consumers of Comprobante see them without reading the detail list.
                 Comprobante["lista_anticipos"] = anticipos;
@@ -465,14 +465,14 @@ namespace usecase.efacturacion.v1
             string DatosQR = "-";
             if (dbresponse.result.rowsCount != 0)
             {
-                DatosQR =   ((List<Dictionary<string, object>>)dbresponse.result.rows)[0]["nro_doc_emisor"]?.ToString() + "|" +
-                            ((List<Dictionary<string, object>>)dbresponse.result.rows)[0]["tipo_documento_comprobante"]?.ToString() + "|" +
-                            ((List<Dictionary<string, object>>)dbresponse.result.rows)[0]["nro_documento_comprobante"].ToString().Replace("-", "|") + "|" +
-                            ((List<Dictionary<string, object>>)dbresponse.result.rows)[0]["sumatoria_igv_comprobante_pdf"]?.ToString() + "|" +
-                            ((List<Dictionary<string, object>>)dbresponse.result.rows)[0]["total_venta_comprobante_pdf"]?.ToString() + "|" +
-                            ((List<Dictionary<string, object>>)dbresponse.result.rows)[0]["fecha_emision_pdf_comprobante"]?.ToString() + "|" +
-                            ((List<Dictionary<string, object>>)dbresponse.result.rows)[0]["cliente_tipo_doc_identidad_comprobante"]?.ToString() + "|" +
-                            ((List<Dictionary<string, object>>)dbresponse.result.rows)[0]["cliente_nro_doc_identidad_comprobante"]?.ToString() + "|" +
+                DatosQR =   dbresponse.result.rows[0]["nro_doc_emisor"]?.ToString() + "|" +
+                            dbresponse.result.rows[0]["tipo_documento_comprobante"]?.ToString() + "|" +
+                            dbresponse.result.rows[0]["nro_documento_comprobante"].ToString().Replace("-", "|") + "|" +
+                            dbresponse.result.rows[0]["sumatoria_igv_comprobante_pdf"]?.ToString() + "|" +
+                            dbresponse.result.rows[0]["total_venta_comprobante_pdf"]?.ToString() + "|" +
+                            dbresponse.result.rows[0]["fecha_emision_pdf_comprobante"]?.ToString() + "|" +
+                            dbresponse.result.rows[0]["cliente_tipo_doc_identidad_comprobante"]?.ToString() + "|" +
+                            dbresponse.result.rows[0]["cliente_nro_doc_identidad_comprobante"]?.ToString() + "|" +
                             Guid.NewGuid().ToString().Substring(0, 25);
             }
             QRCodeGenerator qrGenerator = new QRCodeGenerator();
@@ -601,7 +601,7 @@ namespace usecase.efacturacion.v1
                 dbresponse = clientDB.RunQuery("select * from comprobante where cod_estado=1 order by FEC_CREAC asc", null, CommandType.Text);
                 if (dbresponse.result.rowsCount != 0)
                 {
-                    List<Dictionary<string, object>> result= (List<Dictionary<string, object>>)dbresponse.result.rows;
+                    List<Dictionary<string, object>> result= dbresponse.result.rows;
                     foreach (Dictionary<string, object> row in result)
                     {
                         try
@@ -670,7 +670,7 @@ namespace usecase.efacturacion.v1
                 dbresponse = clientDB.RunQuery("select * from comprobante where cod_estado=10 and len(isnull(ruta_archivo_xml,''))=0", null, CommandType.Text);
                 if (dbresponse.result.rowsCount != 0)
                 {
-                    List<Dictionary<string, object>> result = (List<Dictionary<string, object>>)dbresponse.result.rows;
+                    List<Dictionary<string, object>> result = dbresponse.result.rows;
                     foreach (Dictionary<string, object> row in result)
                     {
                         // Unlike the pending job, this loop has no per-row catch, so an exception

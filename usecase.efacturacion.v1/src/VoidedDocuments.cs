@@ -120,10 +120,10 @@ namespace usecase.efacturacion.v1
             // Only the first header row is kept; any further rows for the same id and issuer are
             // ignored.
             if (response.result.rowsCount != 0)
-                this._comprobante = (Dictionary<String, Object>)response.result.rows[0];
+                this._comprobante = response.result.rows[0];
 
             if (response2.result.rowsCount != 0)
-                this._detalleComprobante = (List<Dictionary<String, Object>>)response2.result.rows;
+                this._detalleComprobante = response2.result.rows;
 
         }
 

@@ -795,7 +795,7 @@ namespace usecase.efacturacion.v1.Helper
             XmlElement _xml_node = null;
             try
             {
-                foreach (Dictionary<string, object> item in (_structure.result.rows as List<Dictionary<string, object>>))
+                foreach (Dictionary<string, object> item in _structure.result.rows)
                 {
                     var _value = item["VALOR_DEFECTO"].ToString().Trim();
                     var _addNode = true;
