@@ -348,7 +348,7 @@ namespace usecase.auditoriat.v1
             string estado_dom_mensaje = "No existe";
             string data_response = "";
             DataSQL data = new DataSQL(new DataConfig.Server(""));
-            DBRequest request_db = new DBRequest() { type = 2, table = "", condition = "" };
+            DBRequest request_db = new DBRequest() { type = (int)DBRequest.BehaviorDataMode.Update, table = "", condition = "" };
             try
             {
                 if (searchPadron)
@@ -692,7 +692,7 @@ namespace usecase.auditoriat.v1
                             {
                                 DBRequest requestquery2 = new DBRequest
                                 {
-                                    type = 4,
+                                    type = (int)DBRequest.BehaviorDataMode.DirectCMD,
                                     items = new List<DBRequest.ItemDBRequest>() {
                                         new DBRequest.ItemDBRequest(){ name="script", value= "gbl_registrar_documentos_masivos_ple_v2" },
                                         new DBRequest.ItemDBRequest(){ name="C_EMPRESA", value= empresa },

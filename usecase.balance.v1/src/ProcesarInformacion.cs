@@ -242,7 +242,7 @@ namespace usecase.balance.v1
                 };
                 _sql_misc.InsertData(new DBRequest
                 {
-                    type = 1,
+                    type = (int)DBRequest.BehaviorDataMode.Insert,
                     table = "PACIENTE_TRIAJE",
                     condition = condition,
                     items = fields
@@ -254,7 +254,7 @@ namespace usecase.balance.v1
                 //Baja en Integracion
                 _sql_misc.UpdateData(new DBRequest
                 {
-                    type = 2,
+                    type = (int)DBRequest.BehaviorDataMode.Update,
                     table = "BALANCE.INTEGRACION",
                     condition = CondicionPorId(id),
                     items = new List<DBRequest.ItemDBRequest>
@@ -289,7 +289,7 @@ namespace usecase.balance.v1
                 DataSQL _sql_misc = new DataSQL(new DataConfig.Server("") { name_connectionStrings = "SRVSQL_MISC" });
                 _sql_misc.UpdateData(new DBRequest
                 {
-                    type = 2,
+                    type = (int)DBRequest.BehaviorDataMode.Update,
                     table = "BALANCE.INTEGRACION",
                     condition = CondicionPorId(id),
                     items = new List<DBRequest.ItemDBRequest>
@@ -455,7 +455,7 @@ namespace usecase.balance.v1
                         //Baja en Integracion
                         _sql_misc.UpdateData(new DBRequest
                         {
-                            type = 2,
+                            type = (int)DBRequest.BehaviorDataMode.Update,
                             table = "BALANCE.INTEGRACION",
                             condition = CondicionPorId(id),
                             items = new List<DBRequest.ItemDBRequest>

@@ -140,7 +140,7 @@ namespace usecase.conciliacion.v1
                     {
                         DBRequest register = new DBRequest
                         {
-                            type = 4,
+                            type = (int)DBRequest.BehaviorDataMode.DirectCMD,
                             items = new List<DBRequest.ItemDBRequest>
                             {
                                 new DBRequest.ItemDBRequest { name = "script", value = "gbl_registrar_banco_conciliacion"},

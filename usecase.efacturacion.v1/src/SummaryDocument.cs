@@ -364,7 +364,7 @@ namespace usecase.efacturacion.v1
 
             var req = new DBRequest
             {
-                type = 2,
+                type = (int)DBRequest.BehaviorDataMode.Update,
                 table = "COMUNICADOBAJA",
                 condition = string.Format("ID_COMUNICADOBAJA={0} and ID_EMISOR={1}", _comprobante["comprobante"], _comprobante["emisor"]),
                 items = new List<DBRequest.ItemDBRequest>(){
@@ -418,7 +418,7 @@ namespace usecase.efacturacion.v1
 
             var req = new DBRequest
             {
-                type = 2,
+                type = (int)DBRequest.BehaviorDataMode.Update,
                 table = "COMUNICADOBAJA",
                 condition = string.Format("ID_COMUNICADOBAJA={0} and ID_EMISOR={1}", _comprobante["comprobante"], _comprobante["emisor"]),
                 items = new List<DBRequest.ItemDBRequest>(){

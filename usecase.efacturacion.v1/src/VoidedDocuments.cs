@@ -324,7 +324,7 @@ namespace usecase.efacturacion.v1
             var response = data.UpdateData(
                 new DBRequest()
                 {
-                    type = 2,
+                    type = (int)DBRequest.BehaviorDataMode.Update,
                     table = "COMUNICADOBAJA",
                     condition = string.Format("ID_COMUNICADOBAJA={0} and ID_EMISOR={1}", this._comprobante["comprobante"], this._comprobante["emisor"]),
                     items = new List<DBRequest.ItemDBRequest>() { 
@@ -358,7 +358,7 @@ namespace usecase.efacturacion.v1
             var response = data.UpdateData(
                 new DBRequest()
                 {
-                    type = 2,
+                    type = (int)DBRequest.BehaviorDataMode.Update,
                     table = "COMUNICADOBAJA",
                     condition = string.Format("ID_COMUNICADOBAJA={0} and ID_EMISOR={1}", this._comprobante["comprobante"], this._comprobante["emisor"]),
                     items = new List<DBRequest.ItemDBRequest>() { 
@@ -388,7 +388,7 @@ namespace usecase.efacturacion.v1
             DataSQL data = new DataSQL(new DataConfig.Server());
             foreach (var row in this._detalleComprobante)
             {
-                var request = new DBRequest() { type = 4, items = new List<DBRequest.ItemDBRequest>(){
+                var request = new DBRequest() { type = (int)DBRequest.BehaviorDataMode.DirectCMD, items = new List<DBRequest.ItemDBRequest>(){
                             new DBRequest.ItemDBRequest(){name="script",value="gbl_actualizar_estado_venta_solver_anulada"}, 
                             new DBRequest.ItemDBRequest(){name="emisor",value=this._comprobante["emisor"]},
                             new DBRequest.ItemDBRequest(){name="cod_emisor",value=row["cod_emisor"]},

@@ -65,7 +65,7 @@ namespace usecase.solver.v1
                             table_data.Remove("MyFila");
                             DBRequest request_3 = new DBRequest
                             {
-                                type = 1,
+                                type = (int)DBRequest.BehaviorDataMode.Insert,
                                 table = row_1["TABLE_NAME"].ToString(),
                             };
 
@@ -78,7 +78,7 @@ namespace usecase.solver.v1
                             sqls.Add(queryscript);
                             if (query_3.result.rowsCount == 1)
                             {
-                                request_3.type = 2;
+                                request_3.type = (int)DBRequest.BehaviorDataMode.Update;
                                 request_3.condition = whereClause;
                                 DBResponse query_4 = enlaceDB.UpdateData(request_3);
                                 if (query_4.Errors.Count != 0)
