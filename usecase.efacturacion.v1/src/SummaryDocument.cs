@@ -8,7 +8,6 @@ using data.sql.v1.DB;
 using usecase.efacturacion.v1.Helper;
 using System.IO;
 using domain.files;
-using static usecase.efacturacion.v1.SummaryDocument;
 
 namespace usecase.efacturacion.v1
 {
@@ -162,8 +161,6 @@ namespace usecase.efacturacion.v1
 
             string _nameSpace = _parametros?.FirstOrDefault(x => x.Codigo == "NAME_SPACE_" + _tipoDocumento)?.Valor ?? "";
 
-             string _resPath = AppDomain.CurrentDomain.BaseDirectory;
-
             // Cleared first so that a failure below leaves the path empty. GenerarTicket and
             // CheckTicket rely on an empty path to trigger regeneration.
             _GeneratePathArchivoXml = "";
@@ -199,9 +196,9 @@ namespace usecase.efacturacion.v1
 
         public string GenerarTicket()
         {
-            string ruc = _comprobante["usuario_sunat_emisor"].ToString();
-            string usuario = _comprobante["clave_sunat_emisor"].ToString();
-            string password = _comprobante["servicio_sunat_emisor"].ToString();
+            string usuario = _comprobante["usuario_sunat_emisor"].ToString();
+            string password = _comprobante["clave_sunat_emisor"].ToString();
+            string urlBillService = _comprobante["servicio_sunat_emisor"].ToString();
 
             usecase.sunat.services.ResultSendBill _result = new usecase.sunat.services.ResultSendBill();
 
@@ -221,7 +218,7 @@ namespace usecase.efacturacion.v1
                 var _file = domain.files.ServiceFiles.Download(this._GeneratePathArchivoXml, "SRVSQL_FILE", "W_ARCHIVO");
                 _pathFile = _file.SaveTemporal();
 
-                _result = usecase.sunat.services.SunatFacade.SendSummary(ruc, usuario, password, _pathFile);
+                _result = usecase.sunat.services.SunatFacade.SendSummary(usuario, password, urlBillService, _pathFile);
 
                 if (_result.Estado == 0)
                 {
@@ -282,9 +279,9 @@ namespace usecase.efacturacion.v1
         public string CheckTicket()
         {
 
-            string ruc = _comprobante["usuario_sunat_emisor"].ToString();
-            string usuario = _comprobante["clave_sunat_emisor"].ToString();
-            string password = _comprobante["servicio_sunat_emisor"].ToString();
+            string usuario = _comprobante["usuario_sunat_emisor"].ToString();
+            string password = _comprobante["clave_sunat_emisor"].ToString();
+            string urlBillService = _comprobante["servicio_sunat_emisor"].ToString();
 
             usecase.sunat.services.ResultSendBill _result = new usecase.sunat.services.ResultSendBill();
 
@@ -303,7 +300,7 @@ namespace usecase.efacturacion.v1
 
                 // Uses the ticket kept from GenerarTicket on this same instance. Results are
                 // mapped to states exactly as in GenerarTicket, but the ticket is left unchanged.
-                _result = usecase.sunat.services.SunatFacade.GetStatus(ruc, usuario, password, _pathFile, this._NroTicket);
+                _result = usecase.sunat.services.SunatFacade.GetStatus(usuario, password, urlBillService, _pathFile, this._NroTicket);
 
                 if (_result.Estado == 0)
                 {
@@ -485,20 +482,20 @@ namespace usecase.efacturacion.v1
                             int _emisor = Convert.ToInt32(_row["ID_EMISOR"].ToString());
                             int _comprobante = Convert.ToInt32(_row["ID_COMUNICADOBAJA"].ToString());
 
-                            var SummaryDocument = new SummaryDocument(_comprobante, _emisor);
+                            var summaryDocument = new SummaryDocument(_comprobante, _emisor);
 
                             // The order matters. CheckTicket needs the ticket set by
                             // GenerarTicket, and it overwrites state, error and CDR, so the saved
                             // values come from the status check; it runs only when a ticket came
                             // back, so a failed send keeps its own error.
-                            SummaryDocument.GenerarXML();
-                            SummaryDocument.GenerarTicket();
-                            if (SummaryDocument._Estado == 3) SummaryDocument.CheckTicket();
-                            SummaryDocument.ActualizarComprobante();
+                            summaryDocument.GenerarXML();
+                            summaryDocument.GenerarTicket();
+                            if (summaryDocument._Estado == 3) summaryDocument.CheckTicket();
+                            summaryDocument.ActualizarComprobante();
 
                             if (global.helper.Utils.IsConsolePresent())
                             {
-                                Console.WriteLine(_comprobante + "-" + SummaryDocument._UltimoError);
+                                Console.WriteLine(_comprobante + "-" + summaryDocument._UltimoError);
                             }
 
 
