@@ -4,7 +4,6 @@ using data.sql.v1.DB;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.Drawing;
 using QRCoder;
@@ -212,7 +211,6 @@ namespace usecase.efacturacion.v1
             // an empty namespace is recorded by the catch below.
             string _version = _parametros?.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL")?.Valor ?? "";
             string _namespace = _parametros?.FirstOrDefault(x => x.Codigo == "NAME_SPACE_" + _tipoDocumento)?.Valor ?? "";
-            string _tempFolder = AppDomain.CurrentDomain.BaseDirectory;
             _GeneratePathArchivoXml = "";
             try
             {

@@ -4,10 +4,8 @@ using global.helper;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.Net;
-using System.Xml.Serialization;
 using usecase.efacturacion.v1.Entities;
 
 namespace usecase.efacturacion.v1
@@ -88,8 +86,8 @@ namespace usecase.efacturacion.v1
             DataTable dtResult = new DataTable();
             List<string> columnsDatatable = new List<string>();
 
-            var ss = new DataConfig.Server("SRVSQL_MISC");
-            var db = new DataSQL(ss);
+            var serverConfig = new DataConfig.Server("SRVSQL_MISC");
+            var db = new DataSQL(serverConfig);
             string tableDestino = "sunat.PADRON_RUCS";
 
             Utils.WriteLogToFile(string.Format("Inicio Proceso Padron Sunat a las {0}",

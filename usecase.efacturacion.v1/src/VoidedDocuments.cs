@@ -2,7 +2,6 @@ using data.sql.v1.Core;
 using data.sql.v1.DB;
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using usecase.efacturacion.v1.Entities;
@@ -102,19 +101,19 @@ namespace usecase.efacturacion.v1
         {
             DataSQL data = new DataSQL(new DataConfig.Server() { name_connectionStrings = ConnectionDB });
 
-            var resquest = new DBRequest() { items = new List<DBRequest.ItemDBRequest>() { 
+            var request = new DBRequest() { items = new List<DBRequest.ItemDBRequest>() { 
                             new DBRequest.ItemDBRequest(){name="script",value="gbl_obtener_cabecera_comunicado_baja_fte"}, 
                             new DBRequest.ItemDBRequest(){name="comprobante",value=id},
                             new DBRequest.ItemDBRequest(){name="emisor",value=id_emisor}}
             };
-            var response = data.RunQuery(resquest, data.ConfigServer._transactRules, data.ConfigServer._transactField, 1);
+            var response = data.RunQuery(request, data.ConfigServer._transactRules, data.ConfigServer._transactField, 1);
             
-            var resquest2 = new DBRequest() { items = new List<DBRequest.ItemDBRequest>() { 
+            var request2 = new DBRequest() { items = new List<DBRequest.ItemDBRequest>() { 
             new DBRequest.ItemDBRequest(){name="script",value="gbl_obtener_detalle_comunicado_baja_fte"}, 
             new DBRequest.ItemDBRequest(){name="comprobante",value=id},
             new DBRequest.ItemDBRequest(){name="emisor",value=id_emisor}}
             };
-            var response2 = data.RunQuery(resquest2, data.ConfigServer._transactRules, data.ConfigServer._transactField, 1);
+            var response2 = data.RunQuery(request2, data.ConfigServer._transactRules, data.ConfigServer._transactField, 1);
             
 
             // Only the first header row is kept; any further rows for the same id and issuer are
@@ -137,9 +136,8 @@ namespace usecase.efacturacion.v1
             String tipoDocumento = _comprobante["tipo_documento_comprobante"].ToString();
             // A missing code gives an empty value, so a missing namespace is stored in UltimoError
             // by the try block below.
-            String idVersionActualUranspo = _parametros?.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL")?.Valor ?? "";
+            String idVersionActualUbl = _parametros?.FirstOrDefault(x => x.Codigo == "VERSION_ACTUAL_UBL")?.Valor ?? "";
             String nameSpace = _parametros?.FirstOrDefault(x => x.Codigo == "NAME_SPACE_"+tipoDocumento)?.Valor ?? "";
-            String RutaFuenteDatos = AppDomain.CurrentDomain.BaseDirectory;
 
             // Cleared before the attempt so a failed build never leaves a stale path that
             // GenerarTicket or CheckTicket would reuse.
@@ -150,7 +148,7 @@ namespace usecase.efacturacion.v1
                 if (nameSpace.Length == 0)
                     throw new Exception("No ha configurado el namespace para el tipo de documento:[" + tipoDocumento + "]");
 
-                Helper.XmlGenerate Xml = new Helper.XmlGenerate(tipoDocumento, idVersionActualUranspo, nameSpace);
+                Helper.XmlGenerate Xml = new Helper.XmlGenerate(tipoDocumento, idVersionActualUbl, nameSpace);
                 Xml.ConnectionDB = this.ConnectionDB;
                 // The third argument is an empty list, so the document is built from the header
                 // and lines only.
@@ -189,13 +187,13 @@ namespace usecase.efacturacion.v1
                 this.GenerarXML();
             }
 
-            var tempPahtArchivoXml = "";
+            var tempPathArchivoXml = "";
             try
             {
                 var file = domain.files.ServiceFiles.Download(_GeneratePathArchivoXml, "SRVSQL_FILE");
-                tempPahtArchivoXml = file.SaveTemporal();
+                tempPathArchivoXml = file.SaveTemporal();
 
-                respuesta = usecase.sunat.services.SunatFacade.SendSummary(usuario_sol, clave_sol, servicio_soap, tempPahtArchivoXml);
+                respuesta = usecase.sunat.services.SunatFacade.SendSummary(usuario_sol, clave_sol, servicio_soap, tempPathArchivoXml);
                 if (respuesta.Estado == 0)
                 {
                     _Estado = 0;
@@ -240,7 +238,7 @@ namespace usecase.efacturacion.v1
             {
                 // Removes the whole temporary folder that holds the downloaded XML, also when the
                 // send or the upload above threw.
-                if (tempPahtArchivoXml.Length != 0) Directory.Delete(Path.GetDirectoryName(tempPahtArchivoXml), true);
+                if (tempPathArchivoXml.Length != 0) Directory.Delete(Path.GetDirectoryName(tempPathArchivoXml), true);
             }
 
             return _GeneratePathArchivoCDR;
@@ -263,12 +261,12 @@ namespace usecase.efacturacion.v1
                 this.GenerarXML();
             }
 
-            var tempPahtArchivoXml = "";
+            var tempPathArchivoXml = "";
             try
             {
                 var file = domain.files.ServiceFiles.Download(_GeneratePathArchivoXml, "SRVSQL_FILE");
-                tempPahtArchivoXml = file.SaveTemporal();
-                respuesta = usecase.sunat.services.SunatFacade.GetStatus(usuario_sol, clave_sol, servicio_soap, tempPahtArchivoXml,_NroTicket);
+                tempPathArchivoXml = file.SaveTemporal();
+                respuesta = usecase.sunat.services.SunatFacade.GetStatus(usuario_sol, clave_sol, servicio_soap, tempPathArchivoXml,_NroTicket);
                 if (respuesta.Estado == 0)
                 {
                     _Estado = 0;
@@ -308,7 +306,7 @@ namespace usecase.efacturacion.v1
             }
             finally
             {
-                if (tempPahtArchivoXml.Length != 0) Directory.Delete(Path.GetDirectoryName(tempPahtArchivoXml), true);
+                if (tempPathArchivoXml.Length != 0) Directory.Delete(Path.GetDirectoryName(tempPathArchivoXml), true);
             }
             return _GeneratePathArchivoCDR;
         }
@@ -436,15 +434,15 @@ namespace usecase.efacturacion.v1
                             // Without a ticket there is no status to ask for, and the send's error stays.
                             if (_comprobante._Estado == 3) _comprobante.CheckTicket();
                             _comprobante.ActualizarComprobante();
-                            if (@global.helper.Utils.IsConsolePresent())
+                            if (global.helper.Utils.IsConsolePresent())
                             {
                                 Console.WriteLine(id_comunicado_baja + "-" + _comprobante._UltimoError);
                             }
                         }
-                        catch (Exception exec)
+                        catch (Exception ex)
                         {
-                            if (@global.helper.Utils.IsConsolePresent())
-                                Console.WriteLine(exec.StackTrace);
+                            if (global.helper.Utils.IsConsolePresent())
+                                Console.WriteLine(ex.StackTrace);
                         }
                     }
 

@@ -15,11 +15,11 @@ namespace usecase.efacturacion.v1.Helper
         /// PersistKeySet stores the private key in the machine key store, so the process needs
         /// write access there.
         /// </summary>
-        public XmlCertificate(byte[] _pathCertificatePFX, String _pwdCertificatePFX)
+        public XmlCertificate(byte[] _certificatePFX, String _pwdCertificatePFX)
         {
             try
             {
-                _certificate = new X509Certificate2(_pathCertificatePFX, _pwdCertificatePFX, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                _certificate = new X509Certificate2(_certificatePFX, _pwdCertificatePFX, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             }
             catch (Exception ex)
             {

@@ -7,7 +7,6 @@ namespace usecase.efacturacion.v1.Helper
     using global.helper;
     using System;
     using System.Collections.Generic;
-    using System.Data.SqlClient;
     using System.Globalization;
     using System.IO;
     using System.Linq;
@@ -168,7 +167,7 @@ namespace usecase.efacturacion.v1.Helper
         /// property. DBNull, null and empty values become "", and placeholders with no matching key
         /// are left as they are.
         /// </summary>
-        private string GetValueByAssignament(string _valor, object informacion)
+        private string GetValueByAssignment(string _valor, object informacion)
         {
             string _result = _valor;
             // Dictionaries are matched by key and other objects by public property name, which
@@ -224,8 +223,6 @@ namespace usecase.efacturacion.v1.Helper
                 if (!Directory.Exists(_tmp_path))
                     Directory.CreateDirectory(_tmp_path);
 
-                var _xml_path = Path.Combine(_tmp_path, _xmlname);
-
                 // The header is built first, because later steps look up nodes created from the
                 // layout, such as AccountingCustomerParty, Note, AllowanceCharge and Signature.
                 xml_doc = CreateNodes(comprobante, "CABECERA");
@@ -238,16 +235,16 @@ namespace usecase.efacturacion.v1.Helper
                     _descuento_global = Convert.ToDecimal(comprobante["factor_dscto_global"].ToString());
                 }
 
-                var _mantotoAnticipo = -1M;
+                var _montoAnticipo = -1M;
                 if (comprobante.ContainsKey("monto_anticipo"))
                 {
-                    _mantotoAnticipo = Convert.ToDecimal(comprobante["monto_anticipo"].ToString());
+                    _montoAnticipo = Convert.ToDecimal(comprobante["monto_anticipo"].ToString());
                 }
 
-                var _mantotoRetencion = -1M;
+                var _montoRetencion = -1M;
                 if (comprobante.ContainsKey("monto_retencion"))
                 {
-                    _mantotoRetencion = Convert.ToDecimal(comprobante["monto_retencion"].ToString());
+                    _montoRetencion = Convert.ToDecimal(comprobante["monto_retencion"].ToString());
                 }
 
                 var _tipo_guia_remision = "-1";
@@ -278,7 +275,7 @@ namespace usecase.efacturacion.v1.Helper
                             var _sumatoriaIGV = Convert.ToDecimal(comprobante_detalle["monto_igv"].ToString());
                             // The global discount factor scales each line's base and tax before
                             // grouping. For example, a base of 100 with a factor of 0.10 adds 90.
-                            if ((_descuento_global > 0 && _mantotoRetencion == 0) || (_mantotoRetencion > 0 && _mantotoAnticipo > 0))
+                            if ((_descuento_global > 0 && _montoRetencion == 0) || (_montoRetencion > 0 && _montoAnticipo > 0))
                             {
                                 _totalValorVentasGravadas = _totalValorVentasGravadas - (_totalValorVentasGravadas * _descuento_global);
                                 _sumatoriaIGV = _sumatoriaIGV - (_sumatoriaIGV * _descuento_global);
@@ -495,7 +492,7 @@ namespace usecase.efacturacion.v1.Helper
                     }
                 }
 
-                if (_mantotoRetencion > 0)
+                if (_montoRetencion > 0)
                 {
                     var _node_note = xml_doc.CreateElement("cbc", "Note", _xmlns.LookupNamespace("cbc"));
                     _node_note.InnerText = "Operación sujeta a la retencion del igv del 3%";
@@ -506,7 +503,7 @@ namespace usecase.efacturacion.v1.Helper
 
                 // An explicit zero advance removes the layout's PrepaidPayment. An absent advance
                 // (-1) keeps it.
-                if (_mantotoAnticipo == 0)
+                if (_montoAnticipo == 0)
                 {
                     var _xmlInvoices = xml_doc.GetElementsByTagName("Invoice");
                     if (_xmlInvoices.Count == 0)
@@ -527,7 +524,7 @@ namespace usecase.efacturacion.v1.Helper
                 // With both an advance and a withholding, the first AllowanceCharge is copied as a
                 // withholding charge with code 62 and factor 0.03. The base is the raw sale total,
                 // which is left unformatted.
-                if (_mantotoAnticipo > 0 && _mantotoRetencion > 0)
+                if (_montoAnticipo > 0 && _montoRetencion > 0)
                 {
                     var _xmlInvoices = xml_doc.GetElementsByTagName("Invoice");
                     if (_xmlInvoices.Count == 0)
@@ -547,7 +544,7 @@ namespace usecase.efacturacion.v1.Helper
                     _MultiplierFactorNumeric.InnerText = "0.03000";
 
                     var _Amount = _clonarAllowanceCharge.SelectSingleNode("cbc:Amount", _xmlns);
-                    _Amount.InnerText = _mantotoRetencion.ToString("0.00");
+                    _Amount.InnerText = _montoRetencion.ToString("0.00");
 
                     var _BaseAmount = _clonarAllowanceCharge.SelectSingleNode("cbc:BaseAmount", _xmlns);
                     _BaseAmount.InnerText = comprobante["total_venta_comprobante"].ToString();
@@ -714,11 +711,11 @@ namespace usecase.efacturacion.v1.Helper
             // The path is split on "/" after removing all spaces; each non-empty segment is one
             // level, and "prefix:name" segments are created in the namespace registered for that
             // prefix, while segments without a colon get no namespace.
-            var _secuences = xml_secuence.ToString().Replace(" ", "").Split(new string[] { "/" }, StringSplitOptions.None);
+            var _secuences = xml_secuence.Replace(" ", "").Split(new string[] { "/" }, StringSplitOptions.None);
             var _xml_name = "";
             var _position = -1;
-            var _node = (XmlElement)null;
-            var _nodeFather = (XmlElement)null;
+            XmlElement _node = null;
+            XmlElement _nodeFather = null;
 
             foreach (var _item in _secuences)
             {
@@ -808,7 +805,7 @@ namespace usecase.efacturacion.v1.Helper
                         // still added unless RRSSPP is set.
                         if (_value.Length != 0)
                         {
-                            _value = GetValueByAssignament(_value, informacion);
+                            _value = GetValueByAssignment(_value, informacion);
                             // Any non-blank CDATA flag wraps the filled value in a CDATA section.
                             // The serialized section is later passed through as InnerXml without
                             // escaping.

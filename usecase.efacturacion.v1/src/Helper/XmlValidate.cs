@@ -28,12 +28,12 @@ namespace usecase.efacturacion.v1.Helper
             // With a handler attached, validation problems are reported to it instead of thrown,
             // so reading continues past the first one.
             settings.ValidationEventHandler += new ValidationEventHandler(ValidationCallBack);
-            using XmlReader Validetor = XmlReader.Create(PathXML, settings);
+            using XmlReader validator = XmlReader.Create(PathXML, settings);
 
             // Schema validation runs only as the reader advances, so the whole document is read to
             // raise every validation event before the constructor returns.
-            while (Validetor.Read()) { }
-            Validetor.Close();
+            while (validator.Read()) { }
+            validator.Close();
         }
 
         void ValidationCallBack(object sender, ValidationEventArgs e)
