@@ -1,6 +1,6 @@
 using data.sql.v1.Core;
 using data.sql.v1.DB;
-using @global.helper;
+using global.helper;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -166,7 +166,7 @@ namespace usecase.auditoriat.v1
                 };
                 // The trailing 2 selects a different RunQuery mode than the read below. The delete
                 // result is not checked, so the read proceeds either way.
-                var responseQueryDelete = data.RunQuery(request1, data.ConfigServer._transactRules, data.ConfigServer._transactField, 2);
+                data.RunQuery(request1, data.ConfigServer._transactRules, data.ConfigServer._transactField, 2);
 
                 DBRequest request2 = new DBRequest
                 {
@@ -193,7 +193,7 @@ namespace usecase.auditoriat.v1
                     string tempFile = download.SaveTemporal();
                     try
                     {
-                        var processedValues = @global.helper.XML.Helper.Abrir_xml_fte(tempFile, "cac:AccountingCustomerParty");
+                        var processedValues = global.helper.XML.Helper.Abrir_xml_fte(tempFile, "cac:AccountingCustomerParty");
 
                         if (processedValues.ContainsKey("conceptos"))
                         {
@@ -440,9 +440,9 @@ namespace usecase.auditoriat.v1
                             // Here the mapping runs in the opposite direction, from text to code.
                             // A text not in the list is saved as the message, and the code stays
                             // "99".
-                            if (!string.IsNullOrEmpty(contribuyente.ToString()))
+                            if (!string.IsNullOrEmpty(contribuyente))
                             {
-                                estado_ruc_mensaje = contribuyente.ToString();
+                                estado_ruc_mensaje = contribuyente;
                                 if (contribuyente.Equals("ACTIVO")) estado_ruc_codigo = "00";
                                 if (contribuyente.Equals("BAJA PROVISIONAL")) estado_ruc_codigo = "01";
                                 if (contribuyente.Equals("BAJA PROV. POR OFICIO")) estado_ruc_codigo = "02";
@@ -457,9 +457,9 @@ namespace usecase.auditoriat.v1
                     {
                         if (estado_dom_codigo.Equals("99"))
                         {
-                            if (!string.IsNullOrEmpty(condicion.ToString()))
+                            if (!string.IsNullOrEmpty(condicion))
                             {
-                                estado_dom_mensaje = condicion.ToString();
+                                estado_dom_mensaje = condicion;
                                 if (condicion.Equals("HABIDO")) estado_dom_codigo = "00";
                                 if (condicion.Equals("PENDIENTE")) estado_dom_codigo = "09";
                                 if (condicion.Equals("POR VERIFICAR")) estado_dom_codigo = "11";
@@ -704,7 +704,7 @@ namespace usecase.auditoriat.v1
                                 };
                                 // The registration script reads the staging table, so it must run
                                 // before the truncate below.
-                                var responseQuery2 = sql.RunQuery(requestquery2, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 2);
+                                sql.RunQuery(requestquery2, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 2);
                             }
                         }
                         sql.RunCommand("TRUNCATE TABLE DOCUMENTO_PROCESO_MASIVO");
