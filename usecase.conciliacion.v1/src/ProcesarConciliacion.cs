@@ -29,7 +29,7 @@ namespace usecase.conciliacion.v1
             DataSQL dataSQL = new DataSQL(configServer);
 
             //Obteniendo estructura
-            DBRequest structure0 = new DBRequest
+            DBRequest request_cabecera = new DBRequest
             {
                 items = new List<DBRequest.ItemDBRequest>
                 {
@@ -37,7 +37,7 @@ namespace usecase.conciliacion.v1
                     new DBRequest.ItemDBRequest { name = "C_BANCO",  value = c_banco }
                 }
             };
-            DBRequest structure1 = new DBRequest
+            DBRequest request_detalle = new DBRequest
             {
                 items = new List<DBRequest.ItemDBRequest>
                 {
@@ -45,8 +45,8 @@ namespace usecase.conciliacion.v1
                     new DBRequest.ItemDBRequest { name = "C_BANCO",  value = c_banco }
                 }
             };
-            DBResponse response0 = dataSQL.RunQuery(structure0, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField);
-            DBResponse response1 = dataSQL.RunQuery(structure1, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField);
+            DBResponse response_cabecera = dataSQL.RunQuery(request_cabecera, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField);
+            DBResponse response_detalle = dataSQL.RunQuery(request_detalle, dataSQL.ConfigServer._transactRules, dataSQL.ConfigServer._transactField);
             // The staging table holds the rows of each file under its C_ARCHIVO, so runs on other
             // files at the same time keep their own rows.
             List<DBRequest.ItemDBRequest> archivo = new List<DBRequest.ItemDBRequest> { new DBRequest.ItemDBRequest { name = "C_ARCHIVO", value = c_archivo } };
@@ -65,21 +65,21 @@ namespace usecase.conciliacion.v1
                 int last_row = sheet.LastRowUsed()?.RowNumber() ?? 0;
 
                 // count_cols is the highest column number in the detail layout.
-                int count_cols = response1.result.rows.Max(x => Convert.ToInt32(x["NUM_COLUMNA"].ToString()));
+                int count_cols = response_detalle.result.rows.Max(x => Convert.ToInt32(x["NUM_COLUMNA"].ToString()));
 
                 //Extraccion y Formato de Datos
                 bool row_valida = true;
                 // The first data row comes from FILA in the first header-structure row, so an
                 // empty header result throws here and is returned as the message. Rows run up to
                 // the last used row of the sheet.
-                for (int row = int.Parse(response0.result.rows[0]["FILA"].ToString()); row <= last_row; row++)
+                for (int row = int.Parse(response_cabecera.result.rows[0]["FILA"].ToString()); row <= last_row; row++)
                 {
-                    var rowX = sheet.Row(row);
+                    var sheet_row = sheet.Row(row);
 
                     
                     // ID numbers the staged rows from 1 in sheet order, e.g. the third accepted
                     // row gets ID 3.
-                    var l = new Dictionary<string, object>() {
+                    var registro = new Dictionary<string, object>() {
                         ["ID"] = data.Count + 1,
                         ["FECHA_OPERACION"] = "",
                         ["FECHA_PROCESO"] = "",
@@ -88,25 +88,25 @@ namespace usecase.conciliacion.v1
                         ["ABONO"] = "",
                         ["OPERACION"] = "",
                     };
-                    foreach (Dictionary<string, object> item in response1.result.rows)
+                    foreach (Dictionary<string, object> item in response_detalle.result.rows)
                     {
                         
 
-                        // Only the seven field names preset in l are filled; detail rows naming
+                        // Only the seven field names preset in registro are filled; detail rows naming
                         // other fields are ignored, and the preset fields keep "" when no detail
                         // row maps them.
-                        if (l.ContainsKey(item["NOMBRE_CAMPO"].ToString()))
+                        if (registro.ContainsKey(item["NOMBRE_CAMPO"].ToString()))
                         {
                             var num_column = Convert.ToInt32(item["NUM_COLUMNA"]);
                             // Column 0 means the bank layout has no column for this field, so it
                             // is stored as "".
                             if (num_column == 0)
                             {
-                                l[item["NOMBRE_CAMPO"].ToString()] = "";
+                                registro[item["NOMBRE_CAMPO"].ToString()] = "";
                                 continue;
                             }
 
-                            string value = rowX.Cell(num_column).Value.ToString().Trim();
+                            string value = sheet_row.Cell(num_column).Value.ToString().Trim();
                             // A blank cell in column 1 marks the end of the data: the current row
                             // is dropped and no later row is read, even if more follow.
                             if (value == string.Empty && num_column == 1) {
@@ -114,7 +114,7 @@ namespace usecase.conciliacion.v1
                                 break;
                             }
                             
-                            l[item["NOMBRE_CAMPO"].ToString()] = rowX.Cell(num_column).Value.ToString().Trim();
+                            registro[item["NOMBRE_CAMPO"].ToString()] = value;
                         }
                     }
 
@@ -125,12 +125,12 @@ namespace usecase.conciliacion.v1
                     }
 
 
-                    l["C_ARCHIVO"] = c_archivo;
-                    data.Add(l);
+                    registro["C_ARCHIVO"] = c_archivo;
+                    data.Add(registro);
                 }
 
                 // With no data rows nothing is saved or registered, and the method returns "".
-                if (data.Count() > 0)
+                if (data.Count > 0)
                 {
                     //Guardando Información
                     string msg_database = dataSQL.MasiveSaveData( "CAJA.BANCO_CONCILIACION_PROCESO", data);
