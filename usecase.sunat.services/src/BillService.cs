@@ -292,7 +292,7 @@ namespace usecase.sunat.services
             ServicePointManager.ServerCertificateValidationCallback
                    = delegate
                    (
-                      Object senderX,
+                      Object sender,
                       System.Security.Cryptography.X509Certificates.X509Certificate certificate,
                       System.Security.Cryptography.X509Certificates.X509Chain chain,
                       System.Net.Security.SslPolicyErrors sslPolicyErrors)
@@ -366,17 +366,17 @@ namespace usecase.sunat.services
                                 // This assumes faultstring is present whenever faultcode is.
                                 // Without it InnerText throws NullReferenceException. Example of
                                 // the text: "soap-env:Client.0111|No tiene el perfil".
-                                string temp = String.Format("{0}|{1}", xmlFaultCode.InnerText, xmlFaultString.InnerText);
+                                string responseText = String.Format("{0}|{1}", xmlFaultCode.InnerText, xmlFaultString.InnerText);
                                 if (xmlMessage != null)
                                 {
-                                    temp = String.Format("{0}|{1}|{2}", xmlFaultCode.InnerText, xmlFaultString.InnerText, xmlMessage.InnerText);
+                                    responseText = String.Format("{0}|{1}|{2}", xmlFaultCode.InnerText, xmlFaultString.InnerText, xmlMessage.InnerText);
                                 }
 
                                 result.Estado = 1;
                                 result.ResponseXML = xmlResponse;
                                 result.StatusCode = xmlFaultCode.InnerText;
                                 result.StatusMessage = xmlFaultString.InnerText;
-                                result.ResponseText = temp;
+                                result.ResponseText = responseText;
                             }
                             else //no hay faults
                             {
@@ -415,7 +415,7 @@ namespace usecase.sunat.services
                                 s = strmError.ReadToEnd();
                                 // A non-XML error body, such as an HTML page, leaves xmlFallo
                                 // empty, and the code falls through to Estado 0.
-                                try { xmlFallo.LoadXml(@s); } catch (XmlException) { }
+                                try { xmlFallo.LoadXml(s); } catch (XmlException) { }
                             }
                         }
                     }

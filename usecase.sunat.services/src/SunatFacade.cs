@@ -3,7 +3,6 @@ namespace usecase.sunat.services
     using System;
     using System.IO;
     using System.Xml;
-    using usecase.sunat.services;
 
     /// <summary>
     /// Does the file handling around BillService: zips the XML next to the source, sends it, saves
