@@ -51,7 +51,7 @@ namespace usecase.balance.v1
                 DBResponse _response = _sql_misc.RunQuery(request, _sql_misc.ConfigServer._transactRules, _sql_misc.ConfigServer._transactField);
                 // Only the parameter row whose CODIGO_PARAMETRO_3 is "00" describes the layout. If
                 // no such row exists, the [0] index throws and the reading is marked "E".
-                List<Dictionary<string, object>> parametrosContenido = _response.result.rows.FindAll((x => x["CODIGO_PARAMETRO_3"].ToString().Equals("00")));
+                List<Dictionary<string, object>> parametrosContenido = _response.result.rows.FindAll(x => x["CODIGO_PARAMETRO_3"].ToString().Equals("00"));
                 // CONTENIDO holds the field widths and CAMPOS the field names; they are paired by
                 // position. A width that is not an integer throws, and so does a name list shorter
                 // than the width list.
@@ -75,7 +75,7 @@ namespace usecase.balance.v1
                     string value = Contenido.Substring(totalBytesLeidos, Convert.ToInt32(CONTENIDO[i]));
 
                     // Add throws on a duplicate field name, which marks the reading "E".
-                    actividad.Add(CAMPOS[i].ToString(), value);
+                    actividad.Add(CAMPOS[i], value);
 
                     totalBytesLeidos += Convert.ToInt32(CONTENIDO[i]);
                 }
@@ -652,8 +652,7 @@ namespace usecase.balance.v1
                     {
                         string result = reader.ReadToEnd();
                         // Missing JSON keys leave the matching properties null.
-                        JsonConsultaDniResponse myDeserializedClass1 = JsonConvert.DeserializeObject<JsonConsultaDniResponse>(result);
-                        return myDeserializedClass1;
+                        return JsonConvert.DeserializeObject<JsonConsultaDniResponse>(result);
                     }
                 }
             }
