@@ -8,13 +8,11 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.Serialization;
-using usecase.archivos.v1;
 
 namespace usecase.archivos.v1
 {
@@ -124,7 +122,7 @@ namespace usecase.archivos.v1
                             (data["C_TIPO"].ToString() == "PLE") 
                             )
                         {
-                            var req11 = new DBRequest()
+                            var request_reasignar = new DBRequest()
                             {
                                 type = (int)DBRequest.BehaviorDataMode.DirectCMD,
                                 items = new List<DBRequest.ItemDBRequest>()
@@ -136,12 +134,12 @@ namespace usecase.archivos.v1
                                 }
                             }
                             };
-                            sql.RunQuery(req11, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 2, false, null);
+                            sql.RunQuery(request_reasignar, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 2, false, null);
                         }
                         if (data["C_TIPO"].ToString() == "VENT"
                             || data["C_TIPO"].ToString() == "COMP")
                         {
-                            var req11 = new DBRequest()
+                            var request_duplicados = new DBRequest()
                             {
                                 type = (int)DBRequest.BehaviorDataMode.DirectCMD,
                                 items = new List<DBRequest.ItemDBRequest>()
@@ -163,7 +161,7 @@ namespace usecase.archivos.v1
                                 }
                             }
                             };
-                            sql.RunQuery(req11, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 2, false, null);
+                            sql.RunQuery(request_duplicados, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 2, false, null);
 
                         }
 
@@ -439,8 +437,6 @@ namespace usecase.archivos.v1
 
 
                         DateTime date_filter = Convert.ToDateTime( data_file_xml["fecha_fact"]);
-                        int year = date_filter.Year;
-                        int month = date_filter.Month;
                         string Periodo = date_filter.ToString("yyyy-MM");
                         //Validaciones comunes
                         if (mode == "V" )
@@ -654,7 +650,7 @@ namespace usecase.archivos.v1
                         //Procesando master...
                         if (massFiles.ProcessFiles())
                         {
-                            var req4 = new DBRequest()
+                            var request_registrar = new DBRequest()
                             {
                                 type = (int)DBRequest.BehaviorDataMode.DirectCMD,
                                 items = new List<DBRequest.ItemDBRequest>()
@@ -666,7 +662,7 @@ namespace usecase.archivos.v1
                                 }
                             }
                             };
-                            var response = sql.RunQuery(req4, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 2, false, null);
+                            var response = sql.RunQuery(request_registrar, sql.ConfigServer._transactRules, sql.ConfigServer._transactField, 2, false, null);
                             if (response.Errors.Count != 0)
                             {
                                 item = 0;
@@ -766,18 +762,18 @@ namespace usecase.archivos.v1
 
                 // A name shorter than a PLE book's is no book, and is skipped like any other text.
                 if (Path.GetFileName(file).Length < 27) continue;
-                string val_0 = Path.GetFileName(file).Substring(0, 2);//Préfijo
-                string val_1 = Path.GetFileName(file).Substring(2, 11);//Ruc
-                string val_3 = Path.GetFileName(file).Substring(13, 6);//Periodo
-                string val_4 = Path.GetFileName(file).Substring(21, 6);//Código
+                string prefijo = Path.GetFileName(file).Substring(0, 2);
+                string ruc = Path.GetFileName(file).Substring(2, 11);
+                string periodo = Path.GetFileName(file).Substring(13, 6);
+                string codigo = Path.GetFileName(file).Substring(21, 6);
 
                 bool statusitem = true;
                 List<String> datoserrorItem = new List<string>();
 
-                if (val_0 == "LE")
+                if (prefijo == "LE")
                 {
 
-                    if (val_1 != data["NRO_DOCUMENTO"].ToString())
+                    if (ruc != data["NRO_DOCUMENTO"].ToString())
                     {
                         statusitem = false;
                         datoserrorItem.Add(String.Format("El documento PLE no pertenece al cliente [{0}].", data["RAZON_SOCIAL"]));
@@ -785,7 +781,7 @@ namespace usecase.archivos.v1
       
                     if(statusitem)
                     {
-                        if (Convert.ToInt32(val_3.Substring(0, 4)) == year && Convert.ToInt32(val_3.Substring(4,2))==month)
+                        if (Convert.ToInt32(periodo.Substring(0, 4)) == year && Convert.ToInt32(periodo.Substring(4,2))==month)
                         {
                             statusitem = true;
                         }
@@ -801,13 +797,12 @@ namespace usecase.archivos.v1
                     if (statusitem)
                     {
                         //Buscando tipo codigo
-                        var Code_ple = search_code_ple(val_4);
+                        var Code_ple = search_code_ple(codigo);
                         var tokenpadre = Guid.NewGuid().ToString();
 
                         var lista_docs = new List<Dictionary<string, object>>();
 
                         var dhelper = new DataHelper();
-                        var freadfile = new FileResult();
 
 
                         if (Code_ple.Count != 0)
@@ -935,13 +930,13 @@ namespace usecase.archivos.v1
                                     foreach (string xple in xples_list)
                                     {
                                         if (System.IO.Path.GetFileName(xple).Length < 27) continue;
-                                        string val_0_0 = System.IO.Path.GetFileName(xple).Substring(0, 23);//Identificador
-                                        string val_0_1 = System.IO.Path.GetFileName(file).Substring(0, 23);//Identificador
+                                        string identificador_anexo = System.IO.Path.GetFileName(xple).Substring(0, 23);
+                                        string identificador_libro = System.IO.Path.GetFileName(file).Substring(0, 23);
 
-                                        string val_2_0 = System.IO.Path.GetFileName(xple).Substring(21, 6);//Código
-                                        var Code_ple_2 = search_code_ple(val_2_0);
+                                        string codigo_anexo = System.IO.Path.GetFileName(xple).Substring(21, 6);
+                                        var Code_ple_2 = search_code_ple(codigo_anexo);
 
-                                        if (val_0_0 == val_0_1)
+                                        if (identificador_anexo == identificador_libro)
                                         {
                                             try
                                             {
@@ -983,13 +978,13 @@ namespace usecase.archivos.v1
                                     foreach (string pdf in pdfs_list)
                                     {
                                         if (System.IO.Path.GetFileName(pdf).Length < 27) continue;
-                                        string val_0_0 = System.IO.Path.GetFileName(pdf).Substring(0, 23);//Identificador
-                                        string val_0_1 = System.IO.Path.GetFileName(file).Substring(0, 23);//Identificador
+                                        string identificador_anexo = System.IO.Path.GetFileName(pdf).Substring(0, 23);
+                                        string identificador_libro = System.IO.Path.GetFileName(file).Substring(0, 23);
 
-                                        string val_2_0 = System.IO.Path.GetFileName(pdf).Substring(21, 6);//Código
-                                        var Code_ple_2 = search_code_ple(val_2_0);
+                                        string codigo_anexo = System.IO.Path.GetFileName(pdf).Substring(21, 6);
+                                        var Code_ple_2 = search_code_ple(codigo_anexo);
 
-                                        if (val_0_0 == val_0_1)
+                                        if (identificador_anexo == identificador_libro)
                                         {
                                             try
                                             {
@@ -1098,7 +1093,7 @@ namespace usecase.archivos.v1
 
                                 }
 
-                                var responses = dhelper.Execute(new DataConfig.Server(""));
+                                dhelper.Execute(new DataConfig.Server(""));
                                 if (dhelper.Errors.Count != 0)
                                 {
                                     datoserrorItem.Add("El xml y sus documentos anexos no se registraron correctamente.");
@@ -1330,7 +1325,7 @@ namespace usecase.archivos.v1
 
                     }
 
-                    var responses = dhelper.Execute(new DataConfig.Server(""));
+                    dhelper.Execute(new DataConfig.Server(""));
                     if (dhelper.Errors.Count != 0)
                     {
                         lista_fileerror.Add("Los documentos no se registraron correctamente.");
