@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Text;
 
 namespace usecase.sbs.v1
 {
@@ -19,9 +18,7 @@ namespace usecase.sbs.v1
             {
                 // On a serialization failure the exception message is returned in place of the
                 // JSON, so callers cannot tell the two apart by type.
-                StringBuilder sentences = new StringBuilder();
-                var asJson = JsonConvert.SerializeObject(this);
-                return asJson;
+                return JsonConvert.SerializeObject(this);
             }
             catch (Exception ex)
             {

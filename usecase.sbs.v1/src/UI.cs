@@ -92,7 +92,7 @@ namespace usecase.sbs.v1
                 try
                 {         
                     // An empty end date queries a single day, the start date.
-                    if(string.IsNullOrEmpty(fecha_fin) || (string.IsNullOrEmpty(fecha_fin)))
+                    if(string.IsNullOrEmpty(fecha_fin))
                     {
                         fecha_fin = fecha_inicio;
                     }
@@ -107,7 +107,7 @@ namespace usecase.sbs.v1
                     // These ServicePointManager settings are process-wide and affect every later
                     // HTTP request in the application, not just this one. The callback accepts a
                     // certificate only when there are no SSL policy errors.
-                    ServicePointManager.ServerCertificateValidationCallback = (senderX, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
+                    ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     ServicePointManager.MaxServicePointIdleTime = 2000;
                     var URL = "https://www.sbs.gob.pe/app/stats/seriesH-tipo_cambio_moneda_excel.asp?fecha1=" + fecha_inicio + "&fecha2=" + fecha_fin + "&moneda=02";
@@ -145,7 +145,7 @@ namespace usecase.sbs.v1
 
                         domain.client.Helper.ClientRequest client = new domain.client.Helper.ClientRequest();
                         client.petitions = petitions;                        
-                        var responses = client.Execute();
+                        client.Execute();
                         // Backend errors do not clear the parsed rates; the messages are joined
                         // with commas into mensaje and the rates are still returned.
                         if (client.errores.Count > 0)
@@ -175,8 +175,7 @@ namespace usecase.sbs.v1
             public string Trim(string This)
             {
                 // "(>|$)" also removes an unclosed tag at the end of the text, like "<td".
-                var pattern = Regex.Replace(This, "<[^>]*(>|$)", string.Empty);
-                return pattern;
+                return Regex.Replace(This, "<[^>]*(>|$)", string.Empty);
             }
 
             public string GetTag(string This, string Tag)
@@ -184,7 +183,7 @@ namespace usecase.sbs.v1
                 string _ExpressionTag = string.Concat("<\\s*", Tag, //<\s*td[^>]*>(.*?)<\s*/\s*td>
                                                            "[^>]*>(.*?)<\\s*/\\s*", Tag, ">"); // <\s*td[^>]*>(.*?)<\s*/\s*td>
 
-                var _RegexTag = new Regex(_ExpressionTag, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
+                var _RegexTag = new Regex(_ExpressionTag, ExpressionOptions);
                 StringBuilder _Matches = new StringBuilder();
                 foreach (Match _Match in _RegexTag.Matches(This))
                 {
@@ -203,7 +202,7 @@ namespace usecase.sbs.v1
                 string _ExpressionTag = string.Concat("<"+Tag+">",
                                                            "(?<data>[\\s\\S]*?)<\\/"+Tag+">");
 
-                var _RegexTag = new Regex(_ExpressionTag, RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.Singleline);
+                var _RegexTag = new Regex(_ExpressionTag, ExpressionOptions);
                 MatchCollection clean = _RegexTag.Matches(tbodys);
                 foreach (Match _Match in clean)
                 {
@@ -214,8 +213,8 @@ namespace usecase.sbs.v1
            
             public ResultadoEN Create(string HTML)
             {
-                var U = new UI();
-                var html = U.ValueTrim(HTML);
+                var ui = new UI();
+                var html = ui.ValueTrim(HTML);
                 var resultado = new ResultadoEN();
                 try
                 {
@@ -232,10 +231,10 @@ namespace usecase.sbs.v1
                             // Each data row must have at least four cells in the order date,
                             // currency, buy, sell; a shorter row throws, and the catch turns that
                             // into a message and abandons the rows after it.
-                            item.fecha = U.ValueTrimFull(subs[0], true);
-                            item.moneda_descripcion = U.ValueTrimFull(subs[1], true);
-                            item.precio_compra = U.ValueTrimFull(subs[2], true);
-                            item.precio_venta = U.ValueTrimFull(subs[3],true);
+                            item.fecha = ui.ValueTrimFull(subs[0], true);
+                            item.moneda_descripcion = ui.ValueTrimFull(subs[1], true);
+                            item.precio_compra = ui.ValueTrimFull(subs[2], true);
+                            item.precio_venta = ui.ValueTrimFull(subs[3],true);
                             resultado.tipo_cambio.Add(item);
                         }
                         resultado.success = true;
