@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using static data.sql.v1.Core.DataConfig;
 
 namespace usecase.solver.v1
 {

@@ -3,7 +3,6 @@ using data.sql.v1.DB;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static data.sql.v1.Core.DataConfig;
 
 namespace usecase.solver.v1
 {
@@ -44,12 +43,12 @@ namespace usecase.solver.v1
             List<UnidadNegocio> universe = new List<UnidadNegocio>();
             foreach (Dictionary<string, object> row_1 in query_1.result.rows)
             {
-                var us = new UnidadNegocio();
-                us.c_unidad = row_1["C_UNIDAD_NEGOCIO"].ToString();
-                us.c_unidad_ref = row_1["C_UNIDAD_NEGOCIO_REF"].ToString();
-                us.nombre = row_1["NOMBRE"].ToString();
-                us.total = Convert.ToDouble(row_1["Total"]);
-                universe.Add(us);
+                var unidad_negocio = new UnidadNegocio();
+                unidad_negocio.c_unidad = row_1["C_UNIDAD_NEGOCIO"].ToString();
+                unidad_negocio.c_unidad_ref = row_1["C_UNIDAD_NEGOCIO_REF"].ToString();
+                unidad_negocio.nombre = row_1["NOMBRE"].ToString();
+                unidad_negocio.total = Convert.ToDouble(row_1["Total"]);
+                universe.Add(unidad_negocio);
             }
 
             // Construcción del árbol
