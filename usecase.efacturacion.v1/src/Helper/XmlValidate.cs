@@ -38,13 +38,10 @@ namespace usecase.efacturacion.v1.Helper
 
         void ValidationCallBack(object sender, ValidationEventArgs e)
         {
-            XmlSeverityType type = XmlSeverityType.Warning;
-            if (Enum.TryParse("Error", out type))
+            // Without ReportValidationWarnings in the settings only errors reach this handler.
+            if (e.Severity == XmlSeverityType.Error)
             {
-                if (type == XmlSeverityType.Error)
-                {
-                    _errores.Add(e.Message);
-                }
+                _errores.Add(e.Message);
             }
         }
     }
