@@ -266,7 +266,7 @@ namespace usecase.sunat.services
         #region private methods
 
 
-        private HttpWebRequest _CreateHttpClient(byte[] data)
+        private HttpWebRequest _CreateHttpWebRequest(byte[] data)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(_urlWS);
             request.Method = "POST";
@@ -321,7 +321,7 @@ namespace usecase.sunat.services
 
             try
             {
-                HttpWebRequest request = _CreateHttpClient(data);
+                HttpWebRequest request = _CreateHttpWebRequest(data);
                 // The request stream is closed when Write returns or throws.
                 using (Stream stream = request.GetRequestStream())
                     stream.Write(data, 0, data.Length);

@@ -412,9 +412,9 @@ namespace usecase.efacturacion.v1.Helper
                             _amount.InnerText = Convert.ToDecimal(_item["MONTO_CUOTA"]).ToString("0.00");
                             _montoCuota += Convert.ToDecimal(_item["MONTO_CUOTA"]);
 
-                            var _Atribute = xml_doc.CreateAttribute("currencyID");
-                            _Atribute.Value = $"{comprobante["tipo_moneda_comprobante"].ToString()}";
-                            _amount.Attributes.Append(_Atribute);
+                            var _attribute = xml_doc.CreateAttribute("currencyID");
+                            _attribute.Value = $"{comprobante["tipo_moneda_comprobante"].ToString()}";
+                            _amount.Attributes.Append(_attribute);
                             var _paymentDueDate = xml_doc.CreateElement("cbc", "PaymentDueDate", _xmlns.LookupNamespace("cbc"));
                             _paymentDueDate.InnerText = $"{_item["FECHA_VENCIMIENTO"].ToString()}";
 
@@ -444,9 +444,9 @@ namespace usecase.efacturacion.v1.Helper
                     _paymentMeansIdForma.InnerText = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(comprobante["forma_pago"].ToString().ToLower());
                     var _amountForma = xml_doc.CreateElement("cbc", "Amount", _xmlns.LookupNamespace("cbc"));
                     _amountForma.InnerText = _montoCuota.ToString("0.00");
-                    var _AtributeForma = xml_doc.CreateAttribute("currencyID");
-                    _AtributeForma.Value = $"{comprobante["tipo_moneda_comprobante"].ToString()}";
-                    _amountForma.Attributes.Append(_AtributeForma);
+                    var _attributeForma = xml_doc.CreateAttribute("currencyID");
+                    _attributeForma.Value = $"{comprobante["tipo_moneda_comprobante"].ToString()}";
+                    _amountForma.Attributes.Append(_attributeForma);
 
                     _paymentTermsForma.AppendChild(_idForma);
                     _paymentTermsForma.AppendChild(_paymentMeansIdForma);
